@@ -1,0 +1,27 @@
+using System.IO;
+using Unity.Collections;
+using UnityEngine;
+
+namespace PortalPreview
+{
+    internal sealed partial class PortalSnapshot
+    {
+        /// <summary>
+        /// Both methods forward to the static readers with this archive.
+        /// </summary>
+        private sealed class ax
+        {
+            public PortalArchive archive;
+
+            internal MaterialPropertyBlock gz(BinaryReader input)
+            {
+                return PortalSnapshot.ReadBlock(input, archive);
+            }
+
+            internal PortalEnvironment ha(BinaryReader input)
+            {
+                return PortalSnapshot.ReadEnvironment(input, archive);
+            }
+        }
+    }
+}

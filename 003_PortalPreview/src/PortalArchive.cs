@@ -51,6 +51,11 @@ namespace PortalPreview
         Dictionary<string, List<SourceLayout>> _legacyLayouts;
         internal int LegacyMeshesRepacked;
         internal int LegacyMeshesUnresolved;
+        /// <summary>
+        /// Materials of a legacy archive that could not be rebuilt; LoadIncremental skips the
+        /// renderers and batches that use them.
+        /// </summary>
+        internal int LostMaterials;
         internal long PeakGpuStagingBytes { get; private set; }
         internal bool WritesFull => _writes != null && _writes.Full;
         internal bool WritesIdle => _writes == null || _writes.Idle;

@@ -449,7 +449,7 @@ namespace PortalPreview
                     // by ParticleCount going up.
                     var before = ParticleCount;
                     var precipitation = PortalWeatherPolicy.Classify(path) !=
-                                        PortalWeatherPolicy.Kind.Ignore;
+                                        PortalPrecipitation.None;
                     CopyRenderer(renderer, offset, precipitation);
                     if (ParticleCount > before) WeatherParticleCount++;
                 }

@@ -13,12 +13,12 @@ namespace PortalPreview
         {
             public PortalArchive archive;
 
-            internal MaterialPropertyBlock gz(BinaryReader input)
+            internal MaterialPropertyBlock ReadBlock(BinaryReader input)
             {
                 return PortalSnapshot.ReadBlock(input, archive);
             }
 
-            internal PortalEnvironment ha(BinaryReader input)
+            internal PortalEnvironment ReadEnvironment(BinaryReader input)
             {
                 return PortalSnapshot.ReadEnvironment(input, archive);
             }

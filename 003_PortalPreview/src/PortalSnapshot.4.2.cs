@@ -151,7 +151,7 @@ namespace PortalPreview
                     draws.Restore();
                 }
 
-                VisibilityRenderMs = Milliseconds(render);
+                VisibilityRenderMs = MillisecondsSince(render);
                 timings = camera.Timings;
 
                 long seen = Stopwatch.GetTimestamp();
@@ -162,11 +162,11 @@ namespace PortalPreview
                     item.Visible = visibility.Visible(LocalBox(item.Bounds, item.Blocker ? 0.05f : 0.5f));
                 }
                 VisibilityTested = items.Count;
-                timings += $"; objects {Milliseconds(seen):F0}";
+                timings += $"; objects {MillisecondsSince(seen):F0}";
 
                 long cells = Stopwatch.GetTimestamp();
                 Dictionary<Vector3Int, (Bounds bounds, bool visible)> grass = GrassCells(visibility);
-                timings += $", grass cells {grass.Count} {Milliseconds(cells):F0}";
+                timings += $", grass cells {grass.Count} {MillisecondsSince(cells):F0}";
 
                 long receive = Stopwatch.GetTimestamp();
                 ShadowReceivers receivers = Receivers(visibility, items, grass);
@@ -233,11 +233,11 @@ namespace PortalPreview
                 // Grass instances are not renderers, so they are sorted out of their batches cell by cell.
                 ApplyGrassCells(grass, casts, probeGrass);
 
-                timings += $", shadows and removal {Milliseconds(receive):F0} ms";
+                timings += $", shadows and removal {MillisecondsSince(receive):F0} ms";
             }
 
             VisibilityTimings = timings;
-            VisibilityMs = Milliseconds(overall);
+            VisibilityMs = MillisecondsSince(overall);
             PortalPreviewPlugin.Diag($"[portal preview] Hidden from the opening: {HiddenRemoved} of {items.Count} renderers left out, " +
                                      $"{HiddenShadowOnly} kept for shadows; {HiddenInstancesRemoved} grass instances left out, " +
                                      $"{HiddenInstancesShadowOnly} for shadows; shadows reach {_visibleReach:F0} m ({visibility.SampleCount} points, " +
@@ -247,7 +247,7 @@ namespace PortalPreview
         /// <summary>
         /// For example, a timestamp difference of Frequency / 2 gives 500 ms.
         /// </summary>
-        private static double Milliseconds(long since) =>
+        private static double MillisecondsSince(long since) =>
             (Stopwatch.GetTimestamp() - since) * 1000.0 / Stopwatch.Frequency;
 
         /// <summary>

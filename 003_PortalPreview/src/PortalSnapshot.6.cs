@@ -60,8 +60,9 @@ namespace PortalPreview
                 var meshReader = (Func<BinaryReader, Mesh>)archive.ReadMesh;
                 var materialReader = (Func<BinaryReader, Material>)archive.ReadMaterial;
                 var textureReader = (Func<BinaryReader, Texture>)archive.ReadTexture;
-                var blockReader = (Func<BinaryReader, MaterialPropertyBlock>)ReadBlock;
-                var environmentReader = (Func<BinaryReader, PortalEnvironment>)ReadEnvironment;
+                var readers = new ax { archive = archive };
+                var blockReader = (Func<BinaryReader, MaterialPropertyBlock>)readers.ReadBlock;
+                var environmentReader = (Func<BinaryReader, PortalEnvironment>)readers.ReadEnvironment;
                 if (slice != long.MaxValue)
                     archive.StartPrefetch(archiveBytes);
 

@@ -176,8 +176,8 @@ namespace PortalPreview
             _camera.allowMSAA = false;
             _camera.useOcclusionCulling = false;
             _camera.depthTextureMode = DepthTextureMode.Depth;
-            _material = PortalProjection.SurfaceMaterial();
-            _featherMaterial = PortalProjection.FeatherMaterial();
+            _material = PortalProjection.SurfaceMaterial(_image);
+            _featherMaterial = PortalProjection.FeatherMaterial(_image);
             _spiral = _spirals[0] = new PortalSpiral(_shape);
         }
 
@@ -429,7 +429,7 @@ namespace PortalPreview
                 try
                 {
                     snapshot.Render(_camera, deferred ? RenderingPath.DeferredShading : RenderingPath.Forward,
-                        deferred ? PortalFog.GameFog(viewer) : null, closeMainPass: true);
+                        deferred ? PortalFog.GameFog(viewer) : null);
                 }
                 finally
                 {
@@ -768,8 +768,7 @@ namespace PortalPreview
                 snapshot.Render(
                     _camera,
                     RenderingPath.DeferredShading,
-                    fog,
-                    closeMainPass: true);
+                    fog);
                 RecordSceneRender(snapshot, started);
             }
             finally

@@ -17,7 +17,7 @@ namespace PortalPreview
             tier == HardwareTier.Low ? PreviewQuality.Medium : PreviewQuality.High;
 
         internal static PreviewQuality Resolve(PreviewQualitySetting setting, HardwareTier tier) =>
-            setting == PreviewQualitySetting.Automatic ? ForTier(tier) : (PreviewQuality)((int)setting - 1);
+            setting == PreviewQualitySetting.Auto ? ForTier(tier) : (PreviewQuality)((int)setting - 1);
 
         /// <summary>Zero keeps the historical behaviour: refresh when the player stops.</summary>
         internal static float Spacing(PreviewQuality quality, float baseSpacing) =>

@@ -1,4 +1,4 @@
-// Stand-in for the game's network session (ZNet, its peers and their RPC links), the game's
+// Stand-in for the game's network session (ZNet, its world records, its peers and their RPC links), the game's
 // pause and the console: fields the plug-ins read and write, plain bodies for the patched
 // methods. Nothing goes over a network: an RPC call is recorded on the link it was sent through.
 using System;
@@ -33,15 +33,30 @@ public class ZNet : MonoBehaviour
     public int m_nrOfPlayers = 1;
     public double m_netTime;
     public string m_worldName = "";
+    public long m_worldUID = 1;
+    /// <summary>This machine's id in the session; the world records it creates carry it.</summary>
+    public long m_sessionID = 1;
 
-    private void Awake() => instance = this;
-    private void OnDestroy() { if (instance == this) instance = null; }
+    /// <summary>Joins the session: the world's records (ZDOMan) start empty.</summary>
+    private void Awake()
+    {
+        instance = this;
+        ZDOMan.instance = new ZDOMan(m_sessionID);
+    }
+
+    private void OnDestroy()
+    {
+        if (instance != this) return;
+        instance = null;
+        ZDOMan.instance = null;
+    }
 
     public bool IsServer() => m_isServer;
     public int GetNrOfPlayers() => m_nrOfPlayers;
     public int GetPeerConnections() => m_peers.Count(p => p.m_rpc.IsConnected());
     public ZRpc GetServerRPC() => m_isServer ? null : m_peers.FirstOrDefault()?.m_rpc;
     public double GetTimeSeconds() => m_netTime;
+    public long GetWorldUID() => m_worldUID;
 
     /// <summary>A client asks the server to run a console command.</summary>
     public void RemoteCommand(string command) => GetServerRPC()?.Invoke("RPC_RemoteCommand", command);

@@ -1,12 +1,16 @@
-// Stand-in for the game's characters, the local player, skills, status effects and the message
-// display: fields the plug-ins read and write, plain bodies for the patched methods.
+// Stand-in for the game's characters, the local player (and its teleport), skills, status effects
+// and the message display: fields the plug-ins read and write, plain bodies for the patched methods.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Character : MonoBehaviour
 {
+    /// <summary>Interiors (dungeons) are built this high above the world.</summary>
+    public const float InteriorHeight = 3000f;
     public SEMan m_seman = new();
+
+    public static bool InInterior(Vector3 position) => position.y > InteriorHeight;
 }
 
 public class Humanoid : Character
@@ -24,6 +28,13 @@ public class Player : Humanoid
     public int m_comfortLevel;
     public Dictionary<string, string> m_customData = new();
     public Skills m_skills;
+    /// <summary>In build mode, with a piece to place.</summary>
+    public bool m_placementMode;
+    GameObject m_placementMarkerInstance;
+    bool m_teleporting, m_teleportArrived;
+    float m_teleportTimer;
+    Vector3 m_teleportTargetPos;
+    Quaternion m_teleportTargetRot = Quaternion.identity;
 
     public static List<Player> GetAllPlayers() => s_players;
 
@@ -49,6 +60,39 @@ public class Player : Humanoid
     public void OnRespawn() => m_localPlayer = this;
 
     public Skills GetSkills() => m_skills;
+    public bool InPlaceMode() => m_placementMode;
+    public bool IsTeleporting() => m_teleporting;
+
+    /// <summary>Starts a teleport to the place given; false while one is under way.</summary>
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        if (m_teleporting) return false;
+        m_teleporting = true;
+        m_teleportArrived = false;
+        m_teleportTimer = 0f;
+        m_teleportTargetPos = pos;
+        m_teleportTargetRot = rot;
+        return true;
+    }
+
+    private void Update() => UpdateTeleport(Time.deltaTime);
+
+    /// <summary>A teleport in three steps, one per call at most: 2 s for the loading screen to cover
+    /// the game; then the player is moved to the target; then, once the area there is loaded, the
+    /// teleport ends.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateTeleport(float dt)
+    {
+        if (!m_teleporting) return;
+        m_teleportTimer += dt;
+        if (m_teleportTimer < 2f) return;
+        if (!m_teleportArrived)
+        {
+            transform.SetPositionAndRotation(m_teleportTargetPos, m_teleportTargetRot);
+            m_teleportArrived = true;
+        }
+        else if (ZNetScene.instance == null || ZNetScene.instance.IsAreaReady(transform.position)) m_teleporting = false;
+    }
 
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
         => MessageHud.instance?.ShowMessage(type, msg);

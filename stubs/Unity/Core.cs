@@ -13,6 +13,9 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 
+    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsInactive { Exclude, Include }
+
     public class Object
     {
         static int s_nextId;
@@ -104,6 +107,10 @@ namespace UnityEngine
             lock (Live) return Live.Where(o => type.IsInstanceOfType(o) && !o.Destroyed && (o is not Component c || c.gameObject.activeInHierarchy)).ToArray();
         }
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(false);
+        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
+            => FindObjectsOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
+        public static T FindFirstObjectByType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
     public class ScriptableObject : Object
@@ -249,6 +256,7 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
+        public bool TryGetComponent(Type type, out Component component) => (component = gameObject.GetComponent(type)) != null;
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public void GetComponents<T>(List<T> results) => gameObject.GetComponents(results);
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
@@ -351,7 +359,15 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Done = true; }
         public void StopAllCoroutines() { foreach (Coroutine c in EngineLoop.Coroutines) if (c.Owner == this) c.Done = true; }
         public void Invoke(string methodName, float time) => StartCoroutine(Delayed(methodName, time));
-        IEnumerator Delayed(string methodName, float time) { yield return new WaitForSeconds(time); EngineLoop.Send(this, methodName); }
+        public bool IsInvoking(string methodName) => _invoking.Contains(methodName);
+        readonly List<string> _invoking = new();
+        IEnumerator Delayed(string methodName, float time)
+        {
+            _invoking.Add(methodName);
+            yield return new WaitForSeconds(time);
+            _invoking.Remove(methodName);
+            EngineLoop.Send(this, methodName);
+        }
         public static void print(object message) => Debug.Log(message);
     }
 
@@ -370,6 +386,7 @@ namespace UnityEngine
         public static float realtimeSinceStartup => (float)RealtimeSinceStartupAsDouble;
         public static double realtimeSinceStartupAsDouble => RealtimeSinceStartupAsDouble;
         public static double timeAsDouble => time;
+        public static float timeSinceLevelLoad => time;
         public static float smoothDeltaTime => deltaTime;
         /// <summary>Real time since the start, plus what a caller skipped ahead with EngineLoop.SkipRealtime.</summary>
         internal static double RealtimeSinceStartupAsDouble => s_clock.Elapsed.TotalSeconds + Skipped;

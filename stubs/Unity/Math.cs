@@ -111,6 +111,8 @@ namespace UnityEngine
         public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
         public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0f);
         public static implicit operator Vector3(Vector4 v) => new(v.x, v.y, v.z);
+        public static implicit operator Vector4(Vector2 v) => new(v.x, v.y, 0f, 0f);
+        public static implicit operator Vector2(Vector4 v) => new(v.x, v.y);
         public bool Equals(Vector4 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
         public override bool Equals(object o) => o is Vector4 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);

@@ -7,7 +7,7 @@ using UnityEngine;
 /// A small world on the game stand-in, built as the game builds one: the session, the local player near the
 /// entry portal, a main camera, and objects with meshes, materials and textures around the exit.
 /// </summary>
-sealed class PortalWorld
+sealed class PortalWorld : System.IDisposable
 {
     public ZNet Net;
     public Player Player;
@@ -16,12 +16,18 @@ sealed class PortalWorld
     public readonly List<GameObject> NearExit = new(), FarFromExit = new();
 
     public static readonly Vector3 EntryAt = new(0f, 30f, 0f), ExitAt = new(500f, 40f, 300f);
+    static long s_worlds;
+
+    /// <summary>Where this world's saved scenes go.</summary>
+    public string ArchiveDirectory => System.IO.Directory.GetDirectories(System.IO.Path.Combine(FrozenPortals.SnapshotRoot, Net.GetWorldUID().ToString())).Single();
+    public string ExitArchive => System.IO.Path.Combine(ArchiveDirectory, "1_1.portal");
 
     public static PortalWorld Build(string tag = "home")
     {
         PortalPreviewStart.Plugin();
         PortalWorld world = new();
-        world.Net = Start.Spawn<ZNet>(n => n.m_worldName = "TestWorld");
+        PortalPreviewPlugin.Verbose = true;
+        world.Net = Start.Spawn<ZNet>(n => { n.m_worldName = "TestWorld"; n.m_worldUID = 1000 + ++s_worlds; });
         Start.Spawn<ZNetScene>();
         Start.Spawn<Hud>();
         world.Camera = Start.Spawn<Camera>(c => { c.tag = "MainCamera"; c.transform.position = EntryAt + new Vector3(0f, 1.8f, -6f); });
@@ -65,6 +71,29 @@ sealed class PortalWorld
         return go;
     }
 
+    /// <summary>The local player goes through the entry and stays at the exit until the teleport is over.</summary>
+    public void VisitExit() => Travel(Entry);
+
+    /// <summary>The local player comes back through the exit.</summary>
+    public void ReturnToEntry() => Travel(Exit);
+
+    void Travel(TeleportWorld portal)
+    {
+        portal.Teleport(Player);
+        Frames(120);
+        Camera.transform.position = Player.transform.position + new Vector3(0f, 1.8f, 0f) - Player.transform.forward * 4f;
+        Camera.transform.rotation = Player.transform.rotation;
+        Frames(80);
+    }
+
+    /// <summary>The log lines written while the action ran.</summary>
+    public static List<string> Logged(System.Action action)
+    {
+        int from = Start.Log.Count;
+        action();
+        return Start.Log.Skip(from).ToList();
+    }
+
     public void Frames(int count, float seconds = 0.05f)
     {
         for (int i = 0; i < count; i++)
@@ -73,6 +102,8 @@ sealed class PortalWorld
             EngineLoop.RunFrame(seconds);
         }
     }
+
+    public void Dispose() => Destroy();
 
     public void Destroy()
     {

@@ -94,3 +94,80 @@ public class PortalPreviewDestinationTests
         finally { PortalArchiveStorage.MaxBlobBytes = PortalArchiveStorage.DefaultMaxBlobBytes; }
     }
 }
+
+/// <summary>Issue 5: when a portal's saved scene is replaced, and what is cleaned up.</summary>
+public class PortalPreviewUpdateTests
+{
+    static PortalWorld Visited(SnapshotUpdates updates)
+    {
+        PortalWorld world = PortalWorld.Build();
+        PortalPreviewPlugin.Cfg.SnapshotUpdates.Value = updates;
+        world.Frames(100);
+        world.VisitExit();
+        return world;
+    }
+
+    static string Leaving(PortalWorld world, System.Action before = null)
+    {
+        before?.Invoke();
+        return PortalWorld.Logged(world.ReturnToEntry).Single(line => line.Contains("Leaving 1:1 ("));
+    }
+
+    [Fact]
+    public void EveryTripRecapturesOnLeavingButNotWithinTwoMinutesOfACaptureSinceArrival()
+    {
+        using PortalWorld world = Visited(SnapshotUpdates.EveryTrip);
+        Assert.EndsWith("Leaving 1:1 (EveryTrip): saved scene kept, captured 6 s ago, since you arrived", Leaving(world));
+        world.VisitExit();
+        Assert.EndsWith("captured under the loading screen, every trip", Leaving(world, () => EngineLoop.SkipRealtime(121)));
+    }
+
+    [Fact]
+    public void WhenChangedRecapturesOnlyAfterSomethingAroundThePortalChanged()
+    {
+        using PortalWorld world = Visited(SnapshotUpdates.WhenChanged);
+        Assert.EndsWith("saved scene kept, nothing around it was built, removed or dug since its last capture", Leaving(world));
+        world.VisitExit();
+        GameObject wall = PortalWorld.Thing("new wall", PortalWorld.ExitAt + new Vector3(6f, 0f, -3f), Color.white);
+        wall.SetActive(false);
+        wall.AddComponent<ZNetView>();
+        wall.SetActive(true);
+        world.NearExit.Add(wall);
+        Assert.EndsWith("captured under the loading screen, something around it changed since its last capture", Leaving(world));
+    }
+
+    [Fact]
+    public void OnceKeepsTheSceneUntilARefreshBesideIt()
+    {
+        using PortalWorld world = Visited(SnapshotUpdates.Once);
+        Assert.EndsWith("saved scene kept, updated only by 'frozenportal refresh'", Leaving(world));
+        world.VisitExit();
+        var logged = PortalWorld.Logged(() => { PortalPreviewStart.Console("frozenportal refresh"); world.Frames(600); });
+        Assert.Contains(logged, line => line.Contains("Captured loaded exit 1:1 -> 1:2"));
+    }
+
+    [Fact]
+    public void ACaptureOverTheSizeLimitIsTriedAgainWithASmallerRadius()
+    {
+        PortalPreviewPlugin.Cfg.FrozenPortalRadius.Value = 64f;
+        PortalPreviewPlugin.Cfg.FrozenPortalMaxUniqueVertices.Value = 100000;
+        try
+        {
+            using PortalWorld world = PortalWorld.Build();
+            GameObject big = PortalWorld.Thing("big", PortalWorld.ExitAt + new Vector3(0f, 0f, 56f), Color.gray);
+            world.FarFromExit.Add(big);
+            Mesh mesh = big.GetComponent<MeshFilter>().sharedMesh;
+            mesh.vertices = Enumerable.Range(0, 100002).Select(i => new Vector3(i % 300 * 0.01f, i / 300 * 0.01f, 0f)).ToArray();
+            mesh.triangles = Enumerable.Range(0, 100000).ToArray()[..99999];
+            mesh.RecalculateBounds();
+            var logged = PortalWorld.Logged(() => { world.Frames(100); world.VisitExit(); });
+            Assert.Contains(logged, line => line.Contains("Portal 1:1 could not be captured: Snapshot needs 100,018 unique vertices; Max unique vertices is 100,000.")
+                && line.EndsWith("Trying again with a 48 m radius."));
+            Assert.Contains(logged, line => line.Contains("Captured loaded exit 1:1 -> 1:2: 4 meshes"));
+        }
+        finally
+        {
+            PortalPreviewPlugin.Cfg.FrozenPortalMaxUniqueVertices.Value = 8000000;
+        }
+    }
+}

@@ -171,3 +171,93 @@ public class PortalPreviewUpdateTests
         }
     }
 }
+
+/// <summary>Issue 5: saved scenes of portals that are gone are removed; the hardware profile in use.</summary>
+public class PortalPreviewCleanupAndProfileTests
+{
+    /// <summary>A saved scene's header, as PortalSnapshot writes it, for a portal standing at the place given, 8 days old.</summary>
+    static string SavedScene(PortalWorld world, string id, Vector3 position, Quaternion rotation)
+    {
+        string directory = FrozenPortals.ArchiveDirectoryFor(FrozenPortals.SnapshotRoot, world.Net.GetWorldUID().ToString());
+        Directory.CreateDirectory(directory);
+        string path = Path.Combine(directory, id + ".portal");
+        using (BinaryWriter w = new(File.Create(path)))
+        {
+            w.Write("FrozenPortal"); w.Write(24); w.Write(PortalSnapshot.GameRevision); w.Write(id); w.Write("");
+            PortalArchive.Vector(w, position);
+            PortalArchive.Vector(w, new Vector4(rotation.x, rotation.y, rotation.z, rotation.w));
+        }
+        File.SetLastWriteTimeUtc(path, System.DateTime.UtcNow.AddDays(-8));
+        return path;
+    }
+
+    static void UntilCleanupReports(PortalWorld world, string before)
+    {
+        for (int i = 0; i < 100 && PortalCleanup.LastReport == before; i++) { System.Threading.Thread.Sleep(10); world.Frames(5); }
+    }
+
+    [Fact]
+    public void CleanupRemovesTheScenesOfPortalsThatAreGone()
+    {
+        using PortalWorld world = PortalWorld.Build();
+        world.Frames(10);
+        string gone = SavedScene(world, "9_9", new Vector3(100f, 0f, 100f), Quaternion.identity);
+        string kept = SavedScene(world, "1_1", PortalWorld.ExitAt, world.Exit.transform.rotation);
+        string before = PortalCleanup.LastReport;
+        PortalPreviewStart.Console("frozenportal cleanup");
+        UntilCleanupReports(world, before);
+        Assert.False(File.Exists(gone));
+        Assert.True(File.Exists(kept));
+        Assert.Contains("Last cleanup: removed 0 old game revision folders, 1 scenes of portals that are gone", string.Join("\n", PortalPreviewStart.Console("frozenportal status")));
+    }
+
+    [Fact]
+    public void CleanupRunsByItselfTwoMinutesAfterEnteringAWorld()
+    {
+        using PortalWorld world = PortalWorld.Build();
+        world.Frames(10);
+        string gone = SavedScene(world, "9_9", new Vector3(-100f, 0f, 100f), Quaternion.identity);
+        world.Frames(40);
+        Assert.True(File.Exists(gone));
+        string before = PortalCleanup.LastReport;
+        EngineLoop.SkipRealtime(121);
+        UntilCleanupReports(world, before);
+        Assert.False(File.Exists(gone));
+    }
+
+    [Fact]
+    public void TheProfileSetsTheLimitsAndAMeasuredLoadLowersThem()
+    {
+        PortalPreviewStart.Plugin();
+        PreviewConfig config = PortalPreviewPlugin.Cfg;
+        (int visible, int resident, int resolution) = (config.FrozenPortalMaxVisible.Value, config.FrozenPortalMaxResident.Value, config.FrozenPortalResolution.Value);
+        try
+        {
+            PortalPreviewStart.Console("frozenportal profile low");
+            string low = PortalPreviewStart.Console("frozenportal status")[1];
+            Assert.StartsWith("Hardware profile Low: tier Low (detected ", low);
+            Assert.Contains($"{SystemInfo.graphicsMemorySize} MB video memory, {SystemInfo.systemMemorySize} MB RAM, {SystemInfo.processorCount} CPU threads", low);
+            Assert.Contains("resolution 512, up to 2 views, 4 resident snapshots, preview quality Medium, hidden geometry On, panorama 512", low);
+            PortalPreviewStart.Console("frozenportal profile ultra");
+            Assert.Contains("resolution 1536, up to 8 views, 16 resident snapshots", PortalPreviewStart.Console("frozenportal status")[1]);
+
+            PortalPreviewStart.Console("frozenportal profile auto");
+            HardwareProfile.UpdateMeasured(true, 30f, 16f, 1);
+            Assert.Equal(MeasuredLoad.Minimal, HardwareProfile.Measured);
+            Assert.Equal(512, HardwareProfile.PortalResolution);
+            Assert.True(HardwareProfile.MaxVisiblePortals <= 3);
+            config.FrozenPortalMaxVisible.Value = 5;
+            Assert.Equal(5, HardwareProfile.MaxVisiblePortals);
+            HardwareProfile.UpdateMeasured(true, 14f, 16f, 1);
+            Assert.Equal(MeasuredLoad.Reduced, HardwareProfile.Measured);
+            HardwareProfile.UpdateMeasured(true, 2f, 16f, 1);
+            Assert.Equal(MeasuredLoad.Normal, HardwareProfile.Measured);
+        }
+        finally
+        {
+            HardwareProfile.UpdateMeasured(false, 0f, 0f, 1);
+            config.HardwareProfile.Value = HardwareProfileSetting.Custom;
+            (config.FrozenPortalMaxVisible.Value, config.FrozenPortalMaxResident.Value, config.FrozenPortalResolution.Value) = (visible, resident, resolution);
+        }
+    }
+}

@@ -25,15 +25,18 @@ static class PortalPreviewStart
         Preview quality = High
         """;
 
+    /// <summary>The settings file as the start left it, before any test changed a setting.</summary>
+    public static Dictionary<(string Section, string Key), string> Migrated;
+
     public static BaseUnityPlugin Plugin()
     {
         string path = Path.Combine(Start.Root, "config", "ru.renvitia.portalpreview.cfg");
-        if (!File.Exists(path))
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, OlderFile);
-        }
-        return Start.Plugin("003_PortalPreview");
+        if (Migrated != null) return Start.Plugin("003_PortalPreview");
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllText(path, OlderFile);
+        BaseUnityPlugin plugin = Start.Plugin("003_PortalPreview");
+        Migrated = LegacySettings.Read(path);
+        return plugin;
     }
 
     /// <summary>Runs a line through the game's console and returns what it printed.</summary>
@@ -52,8 +55,8 @@ public class PortalPreviewStartTests
     [Fact]
     public void StartMigratesAnOlderFileIntoTheFiveSections()
     {
-        BaseUnityPlugin plugin = PortalPreviewStart.Plugin();
-        Dictionary<(string Section, string Key), string> saved = LegacySettings.Read(plugin.Config.ConfigFilePath);
+        PortalPreviewStart.Plugin();
+        Dictionary<(string Section, string Key), string> saved = PortalPreviewStart.Migrated;
         Assert.Equal(["1 - General", "2 - Portal views", "3 - Effects", "4 - Quality", "5 - Snapshots"],
             new SortedSet<string>(saved.Keys.Select(k => k.Section)));
         Assert.Equal("EveryTrip", saved[("5 - Snapshots", "Snapshot updates")]);

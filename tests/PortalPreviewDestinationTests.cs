@@ -114,6 +114,28 @@ public class PortalPreviewUpdateTests
     }
 
     [Fact]
+    public void TheTeleportWaitsForTheDepartureAndArrivalCaptures()
+    {
+        using PortalWorld world = PortalWorld.Build();
+        PortalPreviewPlugin.Cfg.SnapshotUpdates.Value = SnapshotUpdates.EveryTrip;
+        world.Frames(100);
+        var updateTeleport = HarmonyLib.AccessTools.MethodDelegate<System.Action<Player, float>>(HarmonyLib.AccessTools.Method(typeof(Player), "UpdateTeleport"));
+        Vector3 departure = world.Player.transform.position;
+        world.Entry.Teleport(world.Player);
+        updateTeleport(world.Player, 3f);
+        Assert.Equal(departure, world.Player.transform.position);
+
+        for (int i = 0; i < 100 && world.Player.transform.position == departure; i++) world.Frames(1);
+        Assert.NotEqual(departure, world.Player.transform.position);
+        Assert.False(FrozenPortals.HoldDeparture(world.Player));
+        updateTeleport(world.Player, 0.05f);
+        Assert.True(world.Player.IsTeleporting());
+        var logged = PortalWorld.Logged(() => world.Frames(100));
+        Assert.False(world.Player.IsTeleporting());
+        Assert.Contains(logged, line => line.Contains("Captured loaded exit 1:1 -> 1:2"));
+    }
+
+    [Fact]
     public void EveryTripRecapturesOnLeavingButNotWithinTwoMinutesOfACaptureSinceArrival()
     {
         using PortalWorld world = Visited(SnapshotUpdates.EveryTrip);

@@ -65,7 +65,7 @@ public class PortalPreviewStartTests
         Assert.Equal("On", saved[("4 - Quality", "Hidden geometry")]);
         Assert.Equal("Auto", saved[("4 - Quality", "Preview quality")]);
         Assert.Equal("4", saved[("1 - General", "Settings version")]);
-        Assert.Equal(HardwareProfileSetting.Custom, PortalPreviewPlugin.Cfg.HardwareProfile.Value);
+        Assert.Equal("Custom", saved[("1 - General", "Hardware profile")]);
         Assert.True(HarmonyPatched());
     }
 

@@ -61,6 +61,37 @@ public class PortalPreviewDestinationTests
     }
 
     [Fact]
+    public void WithinMaxVisiblePortalsTheNearestIsShown()
+    {
+        using PortalWorld world = Visited();
+        world.ReturnToEntry();
+        Vector3 secondExitAt = PortalWorld.ExitAt + new Vector3(-900f, 0f, 0f);
+        TeleportWorld secondExit = PortalWorld.Portal(secondExitAt, Quaternion.identity, "second");
+        world.NearExit.Add(secondExit.gameObject);
+        world.NearExit.Add(PortalWorld.Thing("second near", secondExitAt + new Vector3(0f, 0f, 5f), Color.blue));
+        TeleportWorld secondEntry = PortalWorld.Portal(PortalWorld.EntryAt + new Vector3(6f, 0f, 0f), Quaternion.identity, "second");
+        world.NearExit.Add(secondEntry.gameObject);
+        world.Frames(20);
+        secondEntry.Teleport(world.Player);
+        world.Frames(200);
+        secondExit.Teleport(world.Player);
+        world.Frames(200);
+        PortalPreviewPlugin.Cfg.FrozenPortalMaxVisible.Value = 1;
+        try
+        {
+            foreach ((Vector3 at, string shown) in new[] { (new Vector3(6f, 0f, -4f), "1:4 using 1:3"), (new Vector3(0f, 0f, -4f), "1:2 using 1:1") })
+            {
+                world.Player.transform.position = PortalWorld.EntryAt + at;
+                world.Camera.transform.SetPositionAndRotation(PortalWorld.EntryAt + at + new Vector3(0f, 1.8f, -3f), Quaternion.identity);
+                world.Frames(60);
+                string status = Status();
+                Assert.True(status.Contains("showing 1 portal views with frozen lighting: " + shown), status);
+            }
+        }
+        finally { PortalPreviewPlugin.Cfg.FrozenPortalMaxVisible.Value = 0; }
+    }
+
+    [Fact]
     public void ADamagedArchiveIsRejectedAndThePortalCapturedAgain()
     {
         using PortalWorld world = Visited();

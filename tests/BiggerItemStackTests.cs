@@ -24,6 +24,9 @@ public class BiggerItemStackTests
         string cfg = File.ReadAllText(plugin.Config.ConfigFilePath);
         Assert.Contains("[Multiplier]", cfg);
         Assert.Contains("ItemMaxStackMultiplier = 2", cfg);
+        plugin.Config["Multiplier", "ItemWeightMultiplier"].BoxedValue = -1f;
+        Assert.Equal(0f, plugin.Config["Multiplier", "ItemWeightMultiplier"].BoxedValue);
+        plugin.Config["Multiplier", "ItemWeightMultiplier"].BoxedValue = 1f;
 
         GameObject wood = Prefab("Wood", 50, 2f), sword = Prefab("Sword", 1, 3f);
         ItemDrop.ItemData.SharedData woodShared = wood.GetComponent<ItemDrop>().m_itemData.m_shared;

@@ -31,6 +31,15 @@ public class PortalPreviewConsoleTests
     }
 
     [Fact]
+    public void AProfileNumberThatNamesNoTierFollowsTheMachine()
+    {
+        PortalPreviewStart.Console("frozenportal profile 9");
+        string line = Assert.Single(PortalPreviewStart.Console("frozenportal status"), l => l.StartsWith("Hardware profile 9: "));
+        Assert.Matches(@"^Hardware profile 9: tier (\w+) \(detected \1:", line);
+        PortalPreviewStart.Console("frozenportal profile auto");
+    }
+
+    [Fact]
     public void BadInputGetsTheUsageLine()
     {
         int visible = PortalPreviewStart.Plugin() != null ? PortalPreviewPlugin.Cfg.FrozenPortalMaxVisible.Value : 0;

@@ -5,8 +5,9 @@ namespace PortalPreview
 {
     /// <summary>
     /// The limits that depend on the machine, from the Hardware profile setting: a named profile
-    /// sets its tier, Auto (and Custom, from older versions) detects one. Resolution, Max visible
-    /// portals and Max resident snapshots above 0 replace the tier's value for that setting only.
+    /// sets its tier, Auto (and Custom, from older versions, or a number that names no tier)
+    /// detects one. Resolution, Max visible portals and Max resident snapshots above 0 replace
+    /// the tier's value for that setting only.
     /// Under Auto the timed cost of view updates in play lowers the values left at 0/Auto.
     /// </summary>
     internal static class HardwareProfile
@@ -48,7 +49,8 @@ namespace PortalPreview
             get
             {
                 HardwareProfileSetting setting = PortalPreviewPlugin.Cfg.HardwareProfile.Value;
-                return setting == HardwareProfileSetting.Auto || setting == HardwareProfileSetting.Custom;
+                return setting == HardwareProfileSetting.Auto || setting == HardwareProfileSetting.Custom
+                       || !Enum.IsDefined(setting);
             }
         }
 

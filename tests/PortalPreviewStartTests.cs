@@ -1,8 +1,8 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.IO;
 using BepInEx;
-using BepInEx.Configuration;
 using PortalPreview;
 using Xunit;
 
@@ -72,21 +72,35 @@ public class PortalPreviewStartTests
     static bool HarmonyPatched() => HarmonyLib.Harmony.GetPatchInfo(HarmonyLib.AccessTools.Method(typeof(TeleportWorld), "Awake"))?.Owners.Contains(PortalPreviewPlugin.GUID) == true;
 
     [Fact]
-    public void ANewFileTakesTheEarlierPluginsSettingsAndLimitsFollowTheProfile()
+    public void ANewFileRunsNoMigrationOrTakesTheEarlierPluginsSettings()
     {
-        PortalPreviewStart.Plugin();
-        string dir = Path.Combine(Start.Root, "carry");
-        Directory.CreateDirectory(dir);
-        string legacy = Path.Combine(dir, LegacySettings.FastLoadingGuid + ".cfg");
-        File.WriteAllText(legacy, "[General]\nEnabled = false\n[Portal preview]\nEnabled = true\nCapture mode = OnFirstLink\nApproach radius = 30\n");
-        ConfigFile cfg = new(Path.Combine(dir, "new.cfg"), true);
-        PreviewConfig config = new(cfg);
-        LegacySettings.CarryOver(cfg, legacy);
-        Assert.False(config.Enabled.Value);
-        Assert.Equal(30f, config.FrozenPortalApproachRadius.Value);
-        Assert.Equal(SnapshotUpdates.WhenChanged, config.SnapshotUpdates.Value);
+        string fresh = Path.Combine(Start.Root, "fresh");
+        Assert.DoesNotContain("now follow the hardware profile", StartInAProcessOfItsOwn(fresh));
+        Assert.Equal("4", LegacySettings.Read(Path.Combine(fresh, "config", PortalPreviewPlugin.GUID + ".cfg"))[("1 - General", "Settings version")]);
 
-        Assert.False(HardwareTiers.KeepsIndividualLimits("High"));
-        Assert.True(HardwareTiers.KeepsIndividualLimits(" custom"));
+        string carry = Path.Combine(Start.Root, "carry");
+        Directory.CreateDirectory(Path.Combine(carry, "config"));
+        File.WriteAllText(Path.Combine(carry, "config", LegacySettings.FastLoadingGuid + ".cfg"),
+            "[General]\nEnabled = false\n[Portal preview]\nEnabled = true\nCapture mode = OnFirstLink\nApproach radius = 30\n");
+        Assert.Contains("now follow the hardware profile", StartInAProcessOfItsOwn(carry));
+        Dictionary<(string Section, string Key), string> saved = LegacySettings.Read(Path.Combine(carry, "config", PortalPreviewPlugin.GUID + ".cfg"));
+        Assert.Equal("false", saved[("1 - General", "Enabled")]);
+        Assert.Equal("30", saved[("2 - Portal views", "Approach radius")]);
+        Assert.Equal("WhenChanged", saved[("5 - Snapshots", "Snapshot updates")]);
+        Assert.Equal("4", saved[("1 - General", "Settings version")]);
+    }
+
+    /// <summary>The example's start of 003 over the given BepInEx folder, with no input; returns what it printed.</summary>
+    static string StartInAProcessOfItsOwn(string root)
+    {
+        ProcessStartInfo start = new("dotnet", [typeof(Loader).Assembly.Location, "003_PortalPreview"])
+            { RedirectStandardInput = true, RedirectStandardOutput = true };
+        start.Environment["BEPINEX_ROOT"] = root;
+        using Process process = Process.Start(start);
+        process.StandardInput.Close();
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
+        return output;
     }
 }

@@ -59,11 +59,12 @@ public class PortalPreviewPlugin : BaseUnityPlugin
         Cfg = new PreviewConfig(Config);
         LegacySettings.MoveSections(Config, values);
         LegacySettings.MigrateRenamed(Config, values);
-        // Only a new settings file takes over the earlier plug-in's values, which the later steps then read.
+        // Only a new settings file takes over the earlier plug-in's values, which the later steps then
+        // read; with nothing carried they get null, as a new file is already in the current format.
         if (!existingFile)
         {
             LegacySettings.CarryOver(Config, Path.Combine(Paths.ConfigPath, LegacySettings.FastLoadingGuid + ".cfg"));
-            values = LegacySettings.CarriedOver ?? values;
+            values = LegacySettings.CarriedOver;
         }
         LegacySettings.MigrateIndividualLimits(Config, values, existingFile);
         LegacySettings.MigrateHiddenGeometry(Config, values);

@@ -40,7 +40,6 @@ namespace BepInEx
         public static string BepInExRootPath =>
             Path.GetFullPath(Environment.GetEnvironmentVariable("BEPINEX_ROOT") is { Length: > 0 } root ? root : "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string CachePath => Path.Combine(BepInExRootPath, "cache");
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -87,11 +86,8 @@ namespace BepInEx.Logging
         public string SourceName { get; } = sourceName;
         public void Log(LogLevel level, object data) => Logger.Write(level, SourceName, data?.ToString());
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
     }
 }
 
@@ -253,8 +249,6 @@ namespace BepInEx.Configuration
         public ICollection<ConfigDefinition> Keys => _entries.Keys;
         public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
         public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
             => Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
@@ -278,12 +272,6 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-        {
-            entry = _entries.TryGetValue(new ConfigDefinition(section, key), out ConfigEntryBase e) ? e as ConfigEntry<T> : null;
-            return entry != null;
-        }
-
         public void Reload()
         {
             OrphanedEntries.Clear();
@@ -300,7 +288,6 @@ namespace BepInEx.Configuration
                 if (_entries.TryGetValue(definition, out ConfigEntryBase entry)) entry.SetSerializedValue(value);
                 else OrphanedEntries[definition] = value;
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         public void Save()
@@ -330,13 +317,7 @@ namespace BepInEx.Configuration
 
         internal void OnSettingChanged(object sender, ConfigEntryBase entry)
         {
-            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(entry));
             if (SaveOnConfigSet) Save();
         }
-    }
-
-    public sealed class SettingChangedEventArgs(ConfigEntryBase changedSetting) : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; } = changedSetting;
     }
 }

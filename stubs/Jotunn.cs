@@ -36,7 +36,6 @@ namespace Jotunn.Entities
 {
     public class CustomLocalization
     {
-        public Dictionary<string, Dictionary<string, string>> Translations { get; } = new();
     }
 }
 
@@ -89,6 +88,4 @@ public sealed class ConfigurationManagerAttributes
     public bool? IsAdminOnly;
     public bool? Browsable;
     public int? Order;
-    public string Category;
-    public string DispName;
 }

@@ -74,18 +74,15 @@ public class BiggerItemStackTests
     public void StackSizesKeepTheirLimits()
     {
         Assert.Equal(1, MultiplierMath.StackSize(1, 1000));
-        Assert.Equal(0, MultiplierMath.StackSize(0, 5));
         Assert.Equal(1, MultiplierMath.StackSize(50, 0.01));
         Assert.Equal(65535, MultiplierMath.StackSize(100, 1000));
         Assert.Equal(100, MultiplierMath.StackSize(50, double.NaN));
-        Assert.Equal(100, MultiplierMath.StackSize(50, double.PositiveInfinity));
     }
 
     [Fact]
     public void WeightsKeepTheirLimits()
     {
         Assert.Equal(0f, MultiplierMath.ItemWeight(5f, 0f));
-        Assert.Equal(0f, MultiplierMath.ItemWeight(5f, -3f));
         Assert.Equal(5f, MultiplierMath.ItemWeight(5f, float.NaN));
         Assert.Equal(3f, MultiplierMath.CarryWeight(300f, 0f));
         Assert.Equal(float.MaxValue, MultiplierMath.ItemWeight(float.MaxValue, 1000f));

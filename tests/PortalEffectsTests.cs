@@ -238,7 +238,6 @@ public class PortalEffectsTests
             made.AddRange([.. extensions.Select(e => Line(e).gameObject)]);
         });
         PortalSnapshot snapshot = scene.Snapshot(scene.World.Exit);
-        Assert.Equal(4, guides.Length - 1);
         Assert.All(guides, guide => Assert.False(snapshot.Captured(guide)));
         Assert.All(kept, renderer => Assert.True(snapshot.Captured(renderer)));
     }

@@ -20,8 +20,6 @@ public class ObjectDB : MonoBehaviour
         m_items = new List<GameObject>(other.m_items);
         m_recipes = new List<Recipe>(other.m_recipes);
     }
-
-    public GameObject GetItemPrefab(string name) => m_items.Find(item => item && item.name == name);
 }
 
 public class ItemDrop : MonoBehaviour
@@ -43,7 +41,6 @@ public class ItemDrop : MonoBehaviour
         public SharedData m_shared = new();
         public GameObject m_dropPrefab;
         public int m_stack = 1;
-        public int m_quality = 1;
 
         public float GetWeight() => m_shared.m_weight * m_stack;
     }

@@ -103,7 +103,6 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs(string line, Terminal context)
     {
         public string[] Args = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        public string FullLine = line;
         public Terminal Context = context;
         public int Length => Args.Length;
         public string this[int i] => Args[i];

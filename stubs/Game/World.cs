@@ -13,7 +13,6 @@ public readonly struct ZDOID(long userID, uint id) : IEquatable<ZDOID>
     public long UserID { get; } = userID;
     public uint ID { get; } = id;
 
-    public bool IsNone() => this == None;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object other) => other is ZDOID id && Equals(id);
     public override int GetHashCode() => HashCode.Combine(UserID, ID);

@@ -577,7 +577,6 @@ namespace UnityEngine
             return bundle;
         }
         public T[] LoadAllAssets<T>() where T : Object => [];
-        public void Unload(bool unloadAllLoadedObjects) { lock (s_loaded) s_loaded.Remove(this); DestroyImmediate(this); }
     }
 
     public struct GradientColorKey
@@ -1303,11 +1302,6 @@ namespace UnityEngine.Rendering
         {
             Span<byte> into = MemoryMarshal.AsBytes(data.AsSpan());
             Bytes.AsSpan(0, Math.Min(Bytes.Length, into.Length)).CopyTo(into);
-        }
-        public void SetData<T>(T[] data) where T : struct
-        {
-            ReadOnlySpan<byte> from = MemoryMarshal.AsBytes(data.AsSpan());
-            from[..Math.Min(from.Length, Bytes.Length)].CopyTo(Bytes);
         }
         public void Dispose() { }
     }

@@ -106,7 +106,6 @@ namespace UnityEngine
         {
             lock (Live) return Live.Where(o => type.IsInstanceOfType(o) && !o.Destroyed && (o is not Component c || c.gameObject.activeInHierarchy)).ToArray();
         }
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
             => FindObjectsOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
@@ -342,7 +341,6 @@ namespace UnityEngine
 
     public class YieldInstruction { }
     public sealed class WaitForSeconds(float seconds) : YieldInstruction { internal readonly float Seconds = seconds; }
-    public sealed class WaitForSecondsRealtime(float time) : YieldInstruction { internal readonly float Seconds = time; }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
     public sealed class WaitForFixedUpdate : YieldInstruction { }
 
@@ -356,8 +354,6 @@ namespace UnityEngine
             if (!coroutine.Done) EngineLoop.Coroutines.Add(coroutine);
             return coroutine;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Done = true; }
-        public void StopAllCoroutines() { foreach (Coroutine c in EngineLoop.Coroutines) if (c.Owner == this) c.Done = true; }
         public void Invoke(string methodName, float time) => StartCoroutine(Delayed(methodName, time));
         public bool IsInvoking(string methodName) => _invoking.Contains(methodName);
         readonly List<string> _invoking = new();
@@ -376,18 +372,11 @@ namespace UnityEngine
         static readonly System.Diagnostics.Stopwatch s_clock = System.Diagnostics.Stopwatch.StartNew();
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
-        public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; } = 0.02f;
-        public static float fixedTime { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         public static float realtimeSinceStartup => (float)RealtimeSinceStartupAsDouble;
-        public static double realtimeSinceStartupAsDouble => RealtimeSinceStartupAsDouble;
-        public static double timeAsDouble => time;
         public static float timeSinceLevelLoad => time;
-        public static float smoothDeltaTime => deltaTime;
         /// <summary>Real time since the start, plus what a caller skipped ahead with EngineLoop.SkipRealtime.</summary>
         internal static double RealtimeSinceStartupAsDouble => s_clock.Elapsed.TotalSeconds + Skipped;
         internal static double Skipped;
@@ -405,12 +394,10 @@ namespace UnityEngine
             Time.frameCount++;
             Time.unscaledDeltaTime = deltaTime;
             Time.deltaTime = deltaTime * Time.timeScale;
-            Time.unscaledTime += deltaTime;
             Time.time += Time.deltaTime;
             Behaviour[] all = Object.FindObjectsOfType<Behaviour>();
             foreach (Behaviour b in all)
                 if (b.isActiveAndEnabled && !b.Started) { b.Started = true; Send(b, "Start"); }
-            Time.fixedTime += Time.fixedDeltaTime;
             Each(all, "FixedUpdate");
             Each(all, "Update");
             foreach (Coroutine c in Coroutines.ToArray()) Step(c);
@@ -438,7 +425,6 @@ namespace UnityEngine
                 {
                     case IEnumerator nested: c.Stack.Push(nested); continue;
                     case WaitForSeconds wait: c.WaitUntil = Time.time + wait.Seconds; return;
-                    case WaitForSecondsRealtime wait: c.WaitUntil = Time.time + wait.Seconds; return;
                     case Coroutine other: if (!other.Done) return; continue;
                     default: return;
                 }
@@ -468,17 +454,12 @@ namespace UnityEngine
         }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
-
     public static class Debug
     {
         public static void Log(object message) => Write(BepInEx.Logging.LogLevel.Info, message);
         public static void LogWarning(object message) => Write(BepInEx.Logging.LogLevel.Warning, message);
         public static void LogError(object message) => Write(BepInEx.Logging.LogLevel.Error, message);
         public static void LogException(Exception exception) => Write(BepInEx.Logging.LogLevel.Error, exception);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
         static void Write(BepInEx.Logging.LogLevel level, object message) => BepInEx.Logging.Logger.Write(level, "Unity", message?.ToString());
     }
 }

@@ -77,7 +77,6 @@ namespace UnityEngine
         }
 
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
-        public static Camera[] allCameras => FindObjectsOfType<Camera>().Where(c => c.enabled).ToArray();
 
         /// <summary>Copies the other camera's settings, transform and layer (not its command buffers).</summary>
         public void CopyFrom(Camera other)
@@ -245,7 +244,6 @@ namespace UnityEngine
     {
         LOD[] _lods = Array.Empty<LOD>();
         public LOD[] GetLODs() => (LOD[])_lods.Clone();
-        public void SetLODs(LOD[] lods) => _lods = (LOD[])lods.Clone();
     }
 
     public sealed class ReflectionProbe : Behaviour

@@ -37,7 +37,7 @@ public class PortalPreviewDestinationTests
         world.ReturnToEntry();
         Assert.Contains("showing 1 portal views with frozen lighting: 1:2 using 1:1 (4 meshes", Status());
 
-        var logged = PortalWorld.Logged(() => { PortalPreviewStart.Console("frozenportal clear"); world.Frames(100); });
+        var logged = PortalWorld.Logged(() => { PortalPreviewStart.Console("frozenportal clear"); world.FramesUntilLogged("Loaded 1:1 ("); });
         Assert.Contains(logged, line => line.Contains("Loaded 1:1 (") && line.Contains("from disk"));
         Assert.Contains("exit snapshot ready (4 meshes)", Status());
     }
@@ -99,7 +99,7 @@ public class PortalPreviewDestinationTests
         byte[] bytes = File.ReadAllBytes(world.ExitArchive);
         for (int i = 60; i < bytes.Length; i++) bytes[i] ^= 0x5A;
         File.WriteAllBytes(world.ExitArchive, bytes);
-        var logged = PortalWorld.Logged(() => { PortalPreviewStart.Console("frozenportal clear"); world.Frames(100); });
+        var logged = PortalWorld.Logged(() => { PortalPreviewStart.Console("frozenportal clear"); world.FramesUntilLogged("Ignoring 1:1 snapshot"); });
         Assert.Contains(logged, line => line.Contains("Ignoring 1:1 snapshot: no saved scene matches the real portal"));
         Assert.Contains("exit capture failed", Status());
 
@@ -119,7 +119,7 @@ public class PortalPreviewDestinationTests
         try
         {
             PortalArchiveStorage.MaxBlobBytes = 1024;
-            var logged = PortalWorld.Logged(() => { PortalPreviewStart.Console("frozenportal clear"); world.Frames(100); });
+            var logged = PortalWorld.Logged(() => { PortalPreviewStart.Console("frozenportal clear"); world.FramesUntilLogged("Cannot load 1:1;"); });
             Assert.Contains(logged, line => line.Contains("Cannot load 1:1; retaining file: Portal blob is missing or corrupt"));
         }
         finally { PortalArchiveStorage.MaxBlobBytes = PortalArchiveStorage.DefaultMaxBlobBytes; }
@@ -195,7 +195,7 @@ public class PortalPreviewUpdateTests
         using PortalWorld world = Visited(SnapshotUpdates.Once);
         Assert.EndsWith("saved scene kept, updated only by 'frozenportal refresh'", Leaving(world));
         world.VisitExit();
-        var logged = PortalWorld.Logged(() => { PortalPreviewStart.Console("frozenportal refresh"); world.Frames(600); });
+        var logged = PortalWorld.Logged(() => { PortalPreviewStart.Console("frozenportal refresh"); world.FramesUntilLogged("Captured loaded exit 1:1 -> 1:2"); });
         Assert.Contains(logged, line => line.Contains("Captured loaded exit 1:1 -> 1:2"));
     }
 

@@ -94,6 +94,18 @@ sealed class PortalWorld : System.IDisposable
         return Start.Log.Skip(from).ToList();
     }
 
+    /// <summary>Runs frames until a line with the text is logged, or 30 s pass: loads and captures finish on worker threads, in real time.</summary>
+    public void FramesUntilLogged(string text)
+    {
+        int from = Start.Log.Count;
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!Start.Log.Skip(from).Any(line => line.Contains(text)) && clock.Elapsed.TotalSeconds < 30)
+        {
+            System.Threading.Thread.Sleep(1);
+            Frames(5);
+        }
+    }
+
     public void Frames(int count, float seconds = 0.05f)
     {
         for (int i = 0; i < count; i++)

@@ -85,6 +85,7 @@ internal sealed class ArchiveBlobPrefetch : IDisposable {
             }
             // An explicit request overrides an earlier Discard of the same hash.
             _discarded.Remove(hash);
+            _discovered.Add(hash);
             _queued.Add(hash);
             // _demanded keeps a hash from entering the demand queue twice while it waits.
             if (_demanded.Add(hash)) _demand.Enqueue(hash);

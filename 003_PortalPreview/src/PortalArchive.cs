@@ -1675,7 +1675,7 @@ namespace PortalPreview
                 error += Math.Abs(reference[i].r - actual[i].r) + Math.Abs(reference[i].g - actual[i].g) + Math.Abs(reference[i].b - actual[i].b);
             // The error is normalised to 0..1: the sum of absolute RGB differences divided by
             // 3*255 per pixel.
-            return (float)(error / (reference.Length * 3 * 255));
+            return (float)(error / ((double)reference.Length * 3 * 255));
         }
 
         private static Color32[] SamplePixels(Texture texture, int width, int height)

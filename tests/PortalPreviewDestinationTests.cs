@@ -43,6 +43,29 @@ public class PortalPreviewDestinationTests
     }
 
     [Fact]
+    public void ABlobAskedForBeforeAnotherBlobNamesItIsReadOnce()
+    {
+        string asked = new string('a', 64), naming = new string('b', 64);
+        int reads = 0;
+        Stream Read(string hash)
+        {
+            if (hash == naming) return new MemoryStream([64, .. System.Text.Encoding.ASCII.GetBytes(asked)]);
+            if (++reads > 1) throw new IOException("read twice");
+            return new MemoryStream([1, 2, 3]);
+        }
+        using var prefetch = new ArchiveBlobPrefetch([], Read, 1);
+        void Ask(string hash)
+        {
+            Assert.False(prefetch.TryTake(hash, out _));
+            while (!prefetch.Idle) System.Threading.Thread.Sleep(1);
+        }
+        Ask(asked);
+        Ask(naming);
+        Assert.True(prefetch.TryTake(asked, out Stream blob));
+        Assert.Equal(3, blob.Length);
+    }
+
+    [Fact]
     public void ViewsShowOnApproachOrAlways()
     {
         using PortalWorld world = Visited();

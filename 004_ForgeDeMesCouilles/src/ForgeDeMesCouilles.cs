@@ -53,10 +53,10 @@ namespace ForgeDeMesCouilles
                 Piece.Requirement req = recipe.m_resources.FirstOrDefault(r => r != null && r.m_upgraderResource);
                 if (req == null || req.m_resItem == null)
                     continue;
-                foreach (Piece.Requirement twoAiFaitDeLaMerde in recipe.m_resources) {
+                foreach (Piece.Requirement requirement in recipe.m_resources) {
                     // Integer halving rounded up, so 5 becomes 3, 1 stays 1 and 0 stays 0.
-                    twoAiFaitDeLaMerde.m_amount = (int) Math.Ceiling(twoAiFaitDeLaMerde.m_amount / 2f);
-                    twoAiFaitDeLaMerde.m_amountPerLevel = (int) Math.Ceiling(twoAiFaitDeLaMerde.m_amountPerLevel / 2f);
+                    requirement.m_amount = (int) Math.Ceiling(requirement.m_amount / 2f);
+                    requirement.m_amountPerLevel = (int) Math.Ceiling(requirement.m_amountPerLevel / 2f);
                 }
                 // Replaces the halved value. With maxQuality 4 at level 3, the prefix returns
                 // Max(1, 3 - 4) = 1.

@@ -82,10 +82,10 @@ internal static class BlobCollection {
         rescanAfter = DateTime.MaxValue;
         // Unreferenced blobs expire by age; younger ones set the next rescan.
         var candidates = new List<FileInfo>();
-        foreach (string path2 in Directory.GetFiles(blobs, "*.bin")) {
-            if (references.Reaches(Path.GetFileNameWithoutExtension(path2)))
+        foreach (string blobFile in Directory.GetFiles(blobs, "*.bin")) {
+            if (references.Reaches(Path.GetFileNameWithoutExtension(blobFile)))
                 continue;
-            var info = new FileInfo(path2);
+            var info = new FileInfo(blobFile);
             // Grace protects blobs written just before their manifest; e.g. a blob 10 minutes old
             // under a 1-hour grace is kept and sets a rescan in 50 minutes.
             if (nowUtc - info.LastWriteTimeUtc < grace) {

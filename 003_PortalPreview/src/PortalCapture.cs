@@ -125,8 +125,8 @@ namespace PortalPreview
                 // relit meanwhile.
                 if (snapshot.IsDisposed || snapshot.LightingVersion != lightingVersion) yield break;
 
-                using (IEnumerator<RenderTexture> fogEnumerator = snapshot.RenderReflectionIncremental(rig))
-                    while (fogEnumerator.MoveNext())
+                using (IEnumerator<RenderTexture> reflectionSteps = snapshot.RenderReflectionIncremental(rig))
+                    while (reflectionSteps.MoveNext())
                         yield return null;
                 if (snapshot.IsDisposed || snapshot.LightingVersion != lightingVersion) yield break;
 

@@ -145,8 +145,8 @@ internal static class PortalCleanup
                 if (file.EndsWith(".portal", StringComparison.Ordinal))
                 {
                     // its fingerprint file goes with it
-                    string thoughts = SceneFingerprint.FilePath(file);
-                    if (File.Exists(thoughts)) File.Delete(thoughts);
+                    string fingerprintPath = SceneFingerprint.FilePath(file);
+                    if (File.Exists(fingerprintPath)) File.Delete(fingerprintPath);
                 }
                 removed++;
             }
@@ -176,13 +176,13 @@ internal static class PortalCleanup
     internal static void CollectGarbage(string root, string currentRevision, DateTime nowUtc, TimeSpan grace, Report report)
     {
         if (!Directory.Exists(root)) return;
-        foreach (string universe in Directory.GetDirectories(root))
+        foreach (string worldFolder in Directory.GetDirectories(root))
         {
-            foreach (string folder in Directory.GetDirectories(universe))
+            foreach (string folder in Directory.GetDirectories(worldFolder))
             {
                 string name = Path.GetFileName(folder);
                 // Only the current revision folder is kept and collected; every other folder under
-                // a universe is deleted as an old revision.
+                // a world folder is deleted as an old revision.
                 if (PortalSnapshot.IsRevisionFolder(name, currentRevision))
                 {
                     try
@@ -196,7 +196,7 @@ internal static class PortalCleanup
                     }
                     catch (Exception e) when (e is IOException or UnauthorizedAccessException) {
                         // the other folders still get their turn
-                        report.Error ??= $"{Path.GetFileName(universe)}: {e.Message}";
+                        report.Error ??= $"{Path.GetFileName(worldFolder)}: {e.Message}";
                     }
                 }
                 else
@@ -213,7 +213,7 @@ internal static class PortalCleanup
                 }
             }
             // anything emptied above, so the next visit leaves nothing to find
-            if (Directory.GetFileSystemEntries(universe).Length == 0) Directory.Delete(universe);
+            if (Directory.GetFileSystemEntries(worldFolder).Length == 0) Directory.Delete(worldFolder);
         }
         // the fast-loading folder beside the root, once nothing is left in it
         string fast = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(root))!, "FastLoading");

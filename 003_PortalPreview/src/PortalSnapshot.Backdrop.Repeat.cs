@@ -17,7 +17,7 @@ namespace PortalPreview
         internal IEnumerator<bool> BackdropSteps(CaptureBudget budget)
         {
             var state = new ar();
-            state.gm = this;
+            state.snapshot = this;
             Camera camera = Utils.GetMainCamera();
             if (camera == null)
                 yield break;

@@ -29,7 +29,7 @@ namespace PortalPreview
         internal IEnumerator<bool> BackdropSteps(CaptureBudget budget)
         {
             CaptureSession session = new CaptureSession();
-            session.gm = this;
+            session.snapshot = this;
             Camera cameraBase = Utils.GetMainCamera();
             if (cameraBase == null) yield break;
 
@@ -346,13 +346,13 @@ namespace PortalPreview
             /// </summary>
             internal void HidePortalGeometry()
             {
-                foreach (Renderer renderer in gm._capturedSources)
+                foreach (Renderer renderer in snapshot._capturedSources)
                 {
-                    if (renderer == null || gm.ShowFarMistOnly(renderer) || IsBackdropWaterRenderer(renderer)) continue;
+                    if (renderer == null || snapshot.ShowFarMistOnly(renderer) || IsBackdropWaterRenderer(renderer)) continue;
                     if (!hiddenStates.ContainsKey(renderer)) hiddenStates[renderer] = renderer.forceRenderingOff;
                     renderer.forceRenderingOff = true;
                 }
-                foreach (Renderer renderer in gm._backdropExcludedSources)
+                foreach (Renderer renderer in snapshot._backdropExcludedSources)
                 {
                     if (renderer == null) continue;
                     if (!hiddenStates.ContainsKey(renderer)) hiddenStates[renderer] = renderer.forceRenderingOff;
@@ -361,7 +361,7 @@ namespace PortalPreview
 
                 // The water's VPO material disables its mesh renderer and draws
                 // from command buffers; enable the renderer for the capture.
-                foreach (Renderer renderer in gm._backdropVpoSources)
+                foreach (Renderer renderer in snapshot._backdropVpoSources)
                 {
                     // Only renderers whose material draws through command buffers are enabled.
                     // They are recorded so that the restore can disable them again.
@@ -373,7 +373,7 @@ namespace PortalPreview
                 // Lights that belong to excluded sources are switched off for the capture.
                 foreach (Light light in Object.FindObjectsByType<Light>(FindObjectsSortMode.None))
                 {
-                    if (light != null && gm.ShouldExcludeCaptureSource(light.transform) && !lightStates.ContainsKey(light))
+                    if (light != null && snapshot.ShouldExcludeCaptureSource(light.transform) && !lightStates.ContainsKey(light))
                     {
                         lightStates[light] = light.enabled;
                         light.enabled = false;
@@ -394,7 +394,7 @@ namespace PortalPreview
                 foreach (Renderer renderer in shownByVpo) if (renderer != null) renderer.enabled = false;
                 shownByVpo.Clear();
 
-                gm.PutBackLiveMist();
+                snapshot.PutBackLiveMist();
                 foreach (KeyValuePair<Light, bool> pair in lightStates) if (pair.Key != null) pair.Key.enabled = pair.Value;
                 lightStates.Clear();
             }

@@ -14,9 +14,9 @@ namespace PortalPreview
             /// </summary>
             internal void HideCapturedSources()
             {
-                foreach (var source in gm._capturedSources)
+                foreach (var source in snapshot._capturedSources)
                 {
-                    if (source == null || gm.ShowFarMistOnly(source) || IsBackdropWaterRenderer(source))
+                    if (source == null || snapshot.ShowFarMistOnly(source) || IsBackdropWaterRenderer(source))
                         continue;
 
                     if (!hiddenStates.ContainsKey(source))
@@ -24,7 +24,7 @@ namespace PortalPreview
                     source.forceRenderingOff = true;
                 }
 
-                foreach (var source in gm._backdropExcludedSources)
+                foreach (var source in snapshot._backdropExcludedSources)
                 {
                     if (source == null) continue;
                     if (!hiddenStates.ContainsKey(source))
@@ -36,7 +36,7 @@ namespace PortalPreview
                 // original enabled state is kept.
                 foreach (var light in UnityEngine.Object.FindObjectsByType<Light>(FindObjectsSortMode.None))
                 {
-                    if (light == null || !gm.ShouldExcludeCaptureSource(light.transform) || lightStates.ContainsKey(light))
+                    if (light == null || !snapshot.ShouldExcludeCaptureSource(light.transform) || lightStates.ContainsKey(light))
                         continue;
 
                     lightStates[light] = light.enabled;
@@ -56,7 +56,7 @@ namespace PortalPreview
                         state.Key.forceRenderingOff = state.Value;
                 }
                 hiddenStates.Clear();
-                gm.PutBackLiveMist();
+                snapshot.PutBackLiveMist();
                 foreach (var state in lightStates)
                 {
                     if (state.Key != null)

@@ -177,7 +177,7 @@ namespace PortalPreview {
       _mistAllCount = system.GetParticles(_mistAll);
       var local = system.main.simulationSpace == ParticleSystemSimulationSpace.Local;
       var toSystem = system.transform;
-      var archSplane = Position + Rotation * Shape.Center;
+      var center = Position + Rotation * Shape.Center;
       var into = Rotation * Vector3.forward;
       var closeParticles = new System.Collections.Generic.List<ParticleSystem.Particle>();
       var behindParticles = new System.Collections.Generic.List<ParticleSystem.Particle>();
@@ -186,7 +186,7 @@ namespace PortalPreview {
         var particle = _mistAll[i];
         // Particles simulated in local space are moved to world space, so the split is measured
         // from the arch centre either way.
-        var origin = (local ? toSystem.TransformPoint(particle.position) : particle.position) - archSplane;
+        var origin = (local ? toSystem.TransformPoint(particle.position) : particle.position) - center;
         // Particles beyond Radius stay live as far mist. Nearer ones are split by the arch plane,
         // and a particle lying exactly on the plane counts as in front.
         if (origin.magnitude > Radius) {
@@ -210,7 +210,7 @@ namespace PortalPreview {
           if (half.Count == 0)
             continue;
           system.SetParticles(half.ToArray(), half.Count);
-          camera.transform.SetPositionAndRotation(archSplane, Quaternion.LookRotation(facing, Rotation * Vector3.up));
+          camera.transform.SetPositionAndRotation(center, Quaternion.LookRotation(facing, Rotation * Vector3.up));
           CopyRenderer(renderer, default(Vector3), false, camera, 20f);
         }
       } finally {

@@ -60,7 +60,7 @@ namespace PortalPreview
                 var meshReader = (Func<BinaryReader, Mesh>)archive.ReadMesh;
                 var materialReader = (Func<BinaryReader, Material>)archive.ReadMaterial;
                 var textureReader = (Func<BinaryReader, Texture>)archive.ReadTexture;
-                var readers = new ax { archive = archive };
+                var readers = new ArchiveReaders { archive = archive };
                 var blockReader = (Func<BinaryReader, MaterialPropertyBlock>)readers.ReadBlock;
                 var environmentReader = (Func<BinaryReader, PortalEnvironment>)readers.ReadEnvironment;
                 if (slice != long.MaxValue)

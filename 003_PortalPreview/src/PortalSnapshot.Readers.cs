@@ -9,7 +9,7 @@ namespace PortalPreview
         /// <summary>
         /// Both methods forward to the static readers with this archive.
         /// </summary>
-        private sealed class ax
+        private sealed class ArchiveReaders
         {
             public PortalArchive archive;
 

@@ -680,7 +680,7 @@ namespace PortalPreview
 
         private sealed partial class CaptureSession
         {
-            internal PortalSnapshot gm;
+            internal PortalSnapshot snapshot;
             /// <summary>
             /// Face size of the panorama, and whether its bytes are sRGB-encoded linear colour.
             /// </summary>

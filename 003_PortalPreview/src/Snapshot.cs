@@ -124,8 +124,8 @@ internal static class DestinationLighting
     internal static Lighting At(EnvMan env, EnvSetup setup, float fraction)
     {
         // Without an EnvMan the fallback widths 0.02 and 0.08 are used.
-        float transition = env != null ? env.m_sunHorizonTransitionL : 0.02f;
-        float wantToBeInDay = env != null ? env.m_sunHorizonTransitionH : 0.08f;
+        float transitionLow = env != null ? env.m_sunHorizonTransitionL : 0.02f;
+        float transitionHigh = env != null ? env.m_sunHorizonTransitionH : 0.08f;
 
         float night = Mathf.Pow(Mathf.Max(
             1f - Mathf.Clamp01(fraction / 0.25f),
@@ -134,11 +134,11 @@ internal static class DestinationLighting
         // Morning peaks at fraction 0.26 and fades out over the two transition widths on either
         // side; evening mirrors this around 0.74.
         float morning = Mathf.Min(
-            Mathf.Clamp01(1f - (fraction - 0.26f) / -transition),
-            Mathf.Clamp01(1f - (fraction - 0.26f) / wantToBeInDay));
+            Mathf.Clamp01(1f - (fraction - 0.26f) / -transitionLow),
+            Mathf.Clamp01(1f - (fraction - 0.26f) / transitionHigh));
         float evening = Mathf.Min(
-            Mathf.Clamp01(1f - (fraction - 0.74f) / -wantToBeInDay),
-            Mathf.Clamp01(1f - (fraction - 0.74f) / transition));
+            Mathf.Clamp01(1f - (fraction - 0.74f) / -transitionHigh),
+            Mathf.Clamp01(1f - (fraction - 0.74f) / transitionLow));
         float total = day + night + morning + evening;
         // The four weights are normalised to sum to one; when all are zero they stay zero and
         // every blended value below becomes black or zero.

@@ -455,7 +455,7 @@ namespace PortalPreview
             // Its contour, by the ray.
             const int rays = 48;
             var outline = new Vector2[rays];
-            float left = 0f, right = 0f;
+            float halfWidth = 0f, halfHeight = 0f;
             for (int i = 0; i < rays; i++)
             {
                 float angle = i * Mathf.PI * 2f / rays;
@@ -463,8 +463,7 @@ namespace PortalPreview
                 float reach = Reach(0f, centerY, dx, dy);
                 if (float.IsNaN(reach))
                 {
-                    // 57.2957... is degrees per radian.
-                    problem = string.Format("the opening is not closed at {0:F0} degrees", angle * 57.29577951308232f);
+                    problem = string.Format("the opening is not closed at {0:F0} degrees", angle * Mathf.Rad2Deg);
                     return null;
                 }
 
@@ -473,13 +472,13 @@ namespace PortalPreview
                 if (reach < 0.25f)
                 {
                     problem = string.Format("the opening is {0:F2} m from its centre at {1:F0} degrees",
-                        reach, angle * 57.29577951308232f);
+                        reach, angle * Mathf.Rad2Deg);
                     return null;
                 }
 
                 outline[i] = new Vector2(dx * reach, dy * reach);
-                left = Mathf.Max(left, Mathf.Abs(outline[i].x));
-                right = Mathf.Max(right, Mathf.Abs(outline[i].y));
+                halfWidth = Mathf.Max(halfWidth, Mathf.Abs(outline[i].x));
+                halfHeight = Mathf.Max(halfHeight, Mathf.Abs(outline[i].y));
             }
 
             // The planes the picture stands in, read just outside the contour.
@@ -491,11 +490,11 @@ namespace PortalPreview
                 : portal.name;
             problem = null;
             // Both sizes take the widening again plus a 3% margin. A largest |x| of 1.2 m gives a
-            // width of 1.2 × 2 × 1.025 × 1.03 ≈ 2.53 m. Width comes from left, the largest |x|,
-            // and height from right, the largest |y|.
+            // width of 1.2 × 2 × 1.025 × 1.03 ≈ 2.53 m. Width comes from halfWidth, the largest |x|,
+            // and height from halfHeight, the largest |y|.
             return new PortalShape(MeasuredId, name, centerY,
-                width: left * 2f * Widening * 1.03f,
-                height: right * 2f * Widening * 1.03f,
+                width: halfWidth * 2f * Widening * 1.03f,
+                height: halfHeight * 2f * Widening * 1.03f,
                 frontPlane: frontPlane, backPlane: backPlane, outline: outline);
         }
 
@@ -509,9 +508,9 @@ namespace PortalPreview
         {
             // The contour is read in twelve sectors.
             const int sectors = 12;
-            var front9 = new float[sectors];
-            var behind9 = new float[sectors];
-            for (int i = 0; i < sectors; i++) { front9[i] = float.MinValue; behind9[i] = float.MaxValue; }
+            var frontDepths = new float[sectors];
+            var behindDepths = new float[sectors];
+            for (int i = 0; i < sectors; i++) { frontDepths[i] = float.MinValue; behindDepths[i] = float.MaxValue; }
 
             float pixel = front.Pixel;
             for (int r = 0; r < outline.Length; r++)
@@ -529,17 +528,17 @@ namespace PortalPreview
                     if (y <= 0f) break;
 
                     if (front.Solid(x, y))
-                        front9[sector] = Mathf.Max(front9[sector], front.Depth(x, y));
+                        frontDepths[sector] = Mathf.Max(frontDepths[sector], front.Depth(x, y));
                     if (behind.Solid(x, y))
-                        behind9[sector] = Mathf.Min(behind9[sector], behind.Depth(x, y));
+                        behindDepths[sector] = Mathf.Min(behindDepths[sector], behind.Depth(x, y));
                 }
             }
 
             float nearest = float.MaxValue, farthest = float.MinValue;
             for (int s = 0; s < sectors; s++)
             {
-                if (front9[s] != float.MinValue) nearest = Mathf.Min(nearest, front9[s]);
-                if (behind9[s] != float.MaxValue) farthest = Mathf.Max(farthest, behind9[s]);
+                if (frontDepths[s] != float.MinValue) nearest = Mathf.Min(nearest, frontDepths[s]);
+                if (behindDepths[s] != float.MaxValue) farthest = Mathf.Max(farthest, behindDepths[s]);
             }
 
             // When no sector found frame on one side, both planes take the fallback depth.

@@ -784,7 +784,7 @@ namespace PortalPreview
             }
             else
             {
-                Endpoint departureCapture;
+                Endpoint instantArrival;
                 if (teleportEnded)
                 {
                     // This sits in its own block so the flag is updated before the arrival
@@ -836,8 +836,8 @@ namespace PortalPreview
                     // The grace ran out, the portal is gone or the player wandered
                     // away: from here ordinary rules decide the view.
                     if (Time.realtimeSinceStartup > _instantArrivalUntil ||
-                        !Endpoints.TryGetValue(_instantArrival, out departureCapture) ||
-                        (departureCapture.Portal != null && !ApproachActive(departureCapture, false)))
+                        !Endpoints.TryGetValue(_instantArrival, out instantArrival) ||
+                        (instantArrival.Portal != null && !ApproachActive(instantArrival, false)))
                     {
                         _instantArrival = ZDOID.None;
                     }
@@ -991,14 +991,13 @@ namespace PortalPreview
                 _nextSlowFrameLogAt = Time.realtimeSinceStartup + 1f;
                 double msFactor = 1000d / System.Diagnostics.Stopwatch.Frequency;
                 double captureMs = PortalView.FrameCaptureTicks * msFactor;
-                double inCaptureStepMs = PortalView.FrameAllocationTicks * msFactor;
-                double stepStall = captureStepMs;
+                double allocationMs = PortalView.FrameAllocationTicks * msFactor;
                 PortalPreviewPlugin.Diag(string.Format("[portal preview] Slow frame {0:F1} ms: {1} eye captures ",
                     frameCosts, PortalView.FrameCaptures) +
                     string.Format("{0:F1} ms (of which {1} texture allocations {2:F1} ms), ",
-                        captureMs, PortalView.FrameAllocations, inCaptureStepMs) +
+                        captureMs, PortalView.FrameAllocations, allocationMs) +
                     string.Format("opening-centre capture step {0:F1} ms, rest {1:F1} ms; {2} views",
-                        stepStall, frameCosts - captureMs - stepStall, Views.Count));
+                        captureStepMs, frameCosts - captureMs - captureStepMs, Views.Count));
             }
             // 8 ms is the slow-frame threshold used both for this counter and for the rate-limited
             // slow-frame log above.
@@ -1563,11 +1562,11 @@ namespace PortalPreview
             EndedAtmospheres.Clear();
             foreach (KeyValuePair<ZDOID, AtmosphereState> pair in Atmospheres)
             {
-                Endpoint removed, destination;
+                Endpoint entrance, destination;
                 // The effect ends when the setting is off, the view is gone, or the destination no
                 // longer matches. It is ended before the loop below can recreate it.
                 if (!enabled || !Views.ContainsKey(pair.Key) ||
-                    !TryAtmosphereDestination(pair.Key, out removed, out destination))
+                    !TryAtmosphereDestination(pair.Key, out entrance, out destination))
                 {
                     EndedAtmospheres.Add(pair.Key);
                 }
@@ -1583,9 +1582,9 @@ namespace PortalPreview
             }
             foreach (KeyValuePair<ZDOID, PortalView> displayed in Views)
             {
-                Endpoint exit;
+                Endpoint entrance;
                 Endpoint destination;
-                if (!TryAtmosphereDestination(displayed.Key, out exit, out destination))
+                if (!TryAtmosphereDestination(displayed.Key, out entrance, out destination))
                 {
                     continue;
                 }
@@ -1602,15 +1601,15 @@ namespace PortalPreview
                 }
                 // The environment lookup is refreshed every 2 s, or at once when the link target
                 // changes.
-                if (state.Target != exit.Target || now >= state.CheckAt)
+                if (state.Target != entrance.Target || now >= state.CheckAt)
                 {
-                    state.Target = exit.Target;
+                    state.Target = entrance.Target;
                     state.CheckAt = now + 2f;
                     EnvSetup environment;
                     state.Environment = DestinationLighting.TryEnvironment(
                         destination.Snapshot.Position, out environment) ? environment : null;
                 }
-                Transform portal = exit.Portal.transform;
+                Transform portal = entrance.Portal.transform;
                 state.Effect.Update(portal, PortalShape.For(portal) ?? PortalShape.Wood,
                     state.Environment, destination.Snapshot.Covered != false,
                     displayed.Value.Progress,

@@ -76,7 +76,7 @@ namespace PortalPreview
             // went by.
             int lightingVersion = snapshot.LightingVersion;
             Vector3 origin = snapshot.Position + snapshot.Rotation * snapshot.Shape.Center;
-            RenderTexture staging = null, occlusionStaging = null, sky = null,
+            RenderTexture color = null, distance = null, sky = null,
                 fogColor = null, skyStaging = null, fogColorStaging = null,
                 reflection = null, reflectionDistance = null;
             GameObject rigObject = null;
@@ -89,8 +89,8 @@ namespace PortalPreview
                 // hardware size, whichever is smaller.
                 int size = Mathf.Min(snapshot.BackdropFaceSize,
                     SkySizeOverride ?? HardwareProfile.CaptureSkySize);
-                staging = CreateArray(faceSize, ColorFormat, true, "Frozen portal capture colour");
-                occlusionStaging = CreateArray(faceSize, DistanceFormat, false, "Frozen portal capture distance");
+                color = CreateArray(faceSize, ColorFormat, true, "Frozen portal capture colour");
+                distance = CreateArray(faceSize, DistanceFormat, false, "Frozen portal capture distance");
                 sky = CreateArray(size, ColorFormat, true, "Frozen portal capture sky");
                 fogColor = CreateArray(FogSize, ColorFormat, false, "Frozen portal capture fog colour");
                 fogColor.filterMode = FilterMode.Bilinear;
@@ -191,15 +191,15 @@ namespace PortalPreview
                     try { snapshot.Render(rig, RenderingPath.DeferredShading, fog, true,
                         PortalSnapshot.RenderContent.Scene, false); }
                     finally { PortalSnapshot.SetBackdropFog(Vector4.zero, null); }
-                    Graphics.CopyTexture(reflection, 0, 0, staging, face, 0);
-                    Graphics.CopyTexture(reflectionDistance, 0, 0, occlusionStaging, face, 0);
+                    Graphics.CopyTexture(reflection, 0, 0, color, face, 0);
+                    Graphics.CopyTexture(reflectionDistance, 0, 0, distance, face, 0);
                     yield return null;
                 }
                 // Checked again because the last scene face yielded without a check.
                 if (snapshot.IsDisposed || snapshot.LightingVersion != lightingVersion) yield break;
                 // Mips are built once after all six faces are written; autoGenerateMips is off on
                 // the arrays.
-                staging.GenerateMips();
+                color.GenerateMips();
                 rig.RemoveCommandBuffer(CameraEvent.AfterEverything, planeDistance);
                 PortalOcclusion.Disable(rig);
                 rig.targetTexture = skyStaging; rig.clearFlags = CameraClearFlags.Skybox;
@@ -222,7 +222,7 @@ namespace PortalPreview
                 // Set just before the yield so the finally hands the four arrays to the capture
                 // instead of releasing them.
                 retained = true;
-                yield return new PortalCapture(staging, occlusionStaging, sky, fogColor,
+                yield return new PortalCapture(color, distance, sky, fogColor,
                     origin, snapshot.Rotation * Vector3.forward, faceSize, snapshot.FarDistance,
                     lightingVersion, snapshot.FogEnabled)
                 {
@@ -236,7 +236,7 @@ namespace PortalPreview
                 // the four arrays only when no capture took them.
                 if (!retained)
                 {
-                    Release(staging); Release(occlusionStaging); Release(sky); Release(fogColor);
+                    Release(color); Release(distance); Release(sky); Release(fogColor);
                 }
                 Release(skyStaging);
                 Release(fogColorStaging);

@@ -328,7 +328,7 @@ internal static class PortalDiagnostics
         {
             face.Create();
             report.Append($"shown panorama: {size} px faces, fog shape {capture.SceneFogShape}\n");
-            Color32[][] renderer = PortalSnapshot.DiagnosedCaptured;
+            Color32[][] captured = PortalSnapshot.DiagnosedCaptured;
             Color[][] scene = PortalSnapshot.DiagnosedGameFog;
             // These are the same calls that produced the file, so the pair is exact; clear the
             // fields after so a normal portal does not pay for the recording.
@@ -343,10 +343,10 @@ internal static class PortalDiagnostics
                 Color[] shown = ReadBack(face, readback);
                 WritePng(DisplayPixels(shown, linear), size, size, Path.Combine(folder, $"face{i}-shown.png"));
                 // Faces 2 and 3 are skipped, and so is any face without a recording.
-                if (i == 2 || i == 3 || renderer?[i] == null || scene?[i] == null) continue;
+                if (i == 2 || i == 3 || captured?[i] == null || scene?[i] == null) continue;
                 // The recorded faces are square, so the side is the square root of the pixel
                 // count; 262144 pixels give 512.
-                int source = (int)System.Math.Round(System.Math.Sqrt(renderer[i].Length));
+                int source = (int)System.Math.Round(System.Math.Sqrt(captured[i].Length));
                 double gap = 0, unfogged = 0;
                 int covered = 0;
                 for (int y = 0; y < size; y++)
@@ -358,9 +358,9 @@ internal static class PortalDiagnostics
                         int index = (y * source / size) * source + x * source / size;
                         // Only fully opaque recorded pixels count, so partial coverage does not
                         // dilute the mean.
-                        if (renderer[i][index].a < 255) continue;
+                        if (captured[i][index].a < 255) continue;
                         Vector3 withFog = Display(scene[i][index], linear);
-                        Vector3 plain = new Vector3(renderer[i][index].r, renderer[i][index].g, renderer[i][index].b) / 255f;
+                        Vector3 plain = new Vector3(captured[i][index].r, captured[i][index].g, captured[i][index].b) / 255f;
                         gap += Mean(Display(shown[y * size + x], linear) - withFog);
                         unfogged += Mean(plain - withFog);
                         covered++;

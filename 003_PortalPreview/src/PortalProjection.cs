@@ -224,11 +224,11 @@ namespace PortalPreview
 
         internal static int SurfacePass(Material material)
         {
-            UnityEngine.Rendering.ShaderTagId forwardBase = new UnityEngine.Rendering.ShaderTagId("LightMode");
+            UnityEngine.Rendering.ShaderTagId lightMode = new UnityEngine.Rendering.ShaderTagId("LightMode");
             for (int i = 0; i < material.passCount; i++)
             {
                 // A ForwardBase-tagged pass wins over any fallback.
-                if (material.shader.FindPassTagValue(i, forwardBase).name == "ForwardBase") return i;
+                if (material.shader.FindPassTagValue(i, lightMode).name == "ForwardBase") return i;
             }
             // Otherwise the particle shader's colour pass is its last one.
             if (material.shader.name == "Particles/Standard Unlit" && material.passCount > 0) return material.passCount - 1;

@@ -152,7 +152,7 @@ namespace PortalPreview
             // other way, so the same transform coordinate names the face we actually see.
             bool reversed = Vector3.Dot(viewer.transform.position - portal.position, portal.forward) < 0f;
             // The depth offset is signed so that puffs sit in front of the face the viewer is on.
-            float from = reversed ? -1 : 1;
+            float depthSign = reversed ? -1 : 1;
             float plane = shape.Plane(reversed);
 
             ParticleSystem.EmitParams emit = default;
@@ -170,8 +170,8 @@ namespace PortalPreview
                 Vector2 along = Vector2.Lerp(a, b, Random.value) * Random.Range(BandInner, BandOuter);
                 Vector2 tangent = (b - a).normalized;
 
-                float noise = from * Random.Range(0.02f, 0.24f);
-                emit.position = new Vector3(along.x, along.y + shape.CenterHeight, plane + noise);
+                float depthOffset = depthSign * Random.Range(0.02f, 0.24f);
+                emit.position = new Vector3(along.x, along.y + shape.CenterHeight, plane + depthOffset);
                 Vector2 drift = tangent * Random.Range(0.02f, 0.06f);
                 emit.velocity = new Vector3(drift.x, drift.y, Random.Range(-0.02f, 0.02f));
                 emit.startSize = Random.Range(SizeMin, SizeMax);

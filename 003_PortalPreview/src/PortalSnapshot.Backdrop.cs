@@ -38,11 +38,11 @@ namespace PortalPreview
             if (diagnose) budget = CaptureBudget.Unlimited;
             // The face size is clamped to at least VisibilityFaceSize and at most 2048. For
             // example, with a profile size of 512 and a smaller VisibilityFaceSize, size stays
-            // 512, half becomes 2, the target is 1024x1024 and the resolve is 512x512.
+            // 512, samples becomes 2, the target is 1024x1024 and the resolve is 512x512.
             session.size = Mathf.Clamp(BackdropSizeOverride ?? HardwareProfile.BackdropSize, VisibilityFaceSize, 2048);
 
             // A face below 2048px is rendered at twice its size and sampled back down.
-            int half = session.size < 2048 ? 2 : 1;
+            int samples = session.size < 2048 ? 2 : 1;
             BackdropFaceSize = session.size;
             // The capture point is lifted by CenterHeight along the gate's rotated up axis, not
             // along world up.
@@ -91,7 +91,7 @@ namespace PortalPreview
                 // Only the oversized target has a 24-bit depth buffer, because the camera renders
                 // into it. The resolve target needs no depth, since it only receives the bilinear
                 // downsample.
-                target = new RenderTexture(session.size * half, session.size * half, 24, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Default);
+                target = new RenderTexture(session.size * samples, session.size * samples, 24, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Default);
                 target.name = "Frozen portal backdrop target";
                 target.hideFlags = HideFlags.HideAndDontSave;
                 target.filterMode = FilterMode.Bilinear;
@@ -121,7 +121,7 @@ namespace PortalPreview
                     distanceMaterial.hideFlags = HideFlags.HideAndDontSave;
                     // The shader receives the supersampling factor and the full render width, for
                     // example (2, 1024) for a 512 face.
-                    distanceMaterial.SetVector("_PortalBackdropSamples", new Vector4(half, session.size * half, 0f, 0f));
+                    distanceMaterial.SetVector("_PortalBackdropSamples", new Vector4(samples, session.size * samples, 0f, 0f));
                     distanceCommand = new CommandBuffer();
                     distanceCommand.name = "Frozen portal backdrop distances";
                     distanceCommand.Blit(BuiltinRenderTextureType.CameraTarget, distance, distanceMaterial);
@@ -216,20 +216,20 @@ namespace PortalPreview
                     codesCompressed = null;
                     // The task writes codesCompressed through the closure. The variable is read
                     // only after the task has completed.
-                    Task decompress = Task.Run(() =>
+                    Task unpremultiply = Task.Run(() =>
                     {
                         Unpremultiply(pixels, session.size, session.linear);
                         if (codes != null)
                             codesCompressed = DistanceCodes(codes, pixels, session.size);
                     });
-                    while (!decompress.IsCompleted)
+                    while (!unpremultiply.IsCompleted)
                     {
-                        if (budget.IsUnlimited) { decompress.Wait(); break; }
+                        if (budget.IsUnlimited) { unpremultiply.Wait(); break; }
                         yield return true;
                     }
                     // GetResult rethrows any exception raised on the worker thread here on the
                     // main thread.
-                    decompress.GetAwaiter().GetResult();
+                    unpremultiply.GetAwaiter().GetResult();
                     session.Elapsed();
 
                     // The texture is added to _owned right after creation, before any later step
@@ -291,11 +291,11 @@ namespace PortalPreview
                 }
                 // One line of per-stage milliseconds, summed over all faces, is passed to
                 // StallProfile.
-                string quality = string.Format("panorama {0}px x{1}: render+distances {2:F0}, read {3:F0}, ",
-                    session.size, half, Milliseconds(renderTicks), Milliseconds(readTicks));
-                string physical = string.Format("pixels {0:F0}, mips {1:F0}, compress {2:F0} ms",
+                string renderTimings = string.Format("panorama {0}px x{1}: render+distances {2:F0}, read {3:F0}, ",
+                    session.size, samples, Milliseconds(renderTicks), Milliseconds(readTicks));
+                string uploadTimings = string.Format("pixels {0:F0}, mips {1:F0}, compress {2:F0} ms",
                     Milliseconds(uploadTicks), Milliseconds(mipTicks), Milliseconds(compressTicks));
-                StallProfile.Note(quality + physical);
+                StallProfile.Note(renderTimings + uploadTimings);
             }
             finally
             {

@@ -314,11 +314,11 @@ namespace PortalPreview
                 Graphics.CopyTexture(source, clone);
                 copy = clone;
             }
-            else if (texture is Texture2D readable && !readable.isReadable)
+            else if (texture is Texture2D unreadable && !unreadable.isReadable)
             {
                 // textures that are not CPU-readable are copied on the GPU. Failure
                 // keeps the live reference, so the snapshot still renders.
-                copy = GpuCopy(readable);
+                copy = GpuCopy(unreadable);
                 if (copy == null)
                     return texture;
                 _owned.Add(copy);

@@ -717,17 +717,17 @@ namespace PortalPreview
                     continue;
                 }
 
-                float far = (low - d) / v;
-                float near = (high - d) / v;
+                float entry = (low - d) / v;
+                float exit = (high - d) / v;
                 // The two crossing distances are ordered so the smaller one moves start and the
                 // larger one moves end.
-                if (far > near)
+                if (entry > exit)
                 {
-                    (far, near) = (near, far);
+                    (entry, exit) = (exit, entry);
                 }
 
-                start = Mathf.Max(start, far);
-                end = Mathf.Min(end, near);
+                start = Mathf.Max(start, entry);
+                end = Mathf.Min(end, exit);
                 if (start > end)
                 {
                     return false;

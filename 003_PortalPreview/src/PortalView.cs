@@ -260,13 +260,13 @@ namespace PortalPreview
             var centre = portal.position + portal.up * shape.CenterHeight;
             var right = portal.right * (shape.Width * 0.5f);
             var up = portal.up * (shape.Height * 0.5f);
-            var clip = viewer.worldToCameraMatrix;
+            var worldToCamera = viewer.worldToCameraMatrix;
             int count = 0;
             for (int i = 0; i < 4; i++)
             {
                 // Corners are taken in camera space with z negated, so points in front of the
                 // viewer have positive depth.
-                Vector3 p = clip.MultiplyPoint3x4(centre + right * CornerSigns[i * 2] + up * CornerSigns[i * 2 + 1]);
+                Vector3 p = worldToCamera.MultiplyPoint3x4(centre + right * CornerSigns[i * 2] + up * CornerSigns[i * 2 + 1]);
                 Corners[count++] = p.x;
                 Corners[count++] = p.y;
                 Corners[count++] = -p.z;
@@ -622,10 +622,10 @@ namespace PortalPreview
             if ((_eyes[0].Valid || _eyes[1].Valid) && _eyeCaptureFrame == Time.frameCount
                 && !ReferenceEquals(_eyeCaptureView, this) && nearest <= EyeCaptureReach) return;
 
-            Vector3 now = Quaternion.Inverse(exitRotation) * (eye - exit);
+            Vector3 eyeLocal = Quaternion.Inverse(exitRotation) * (eye - exit);
             // This repeats the near-plane rule for the actual eye. The reach computation further
             // down divides by this distance.
-            if (-now.z < MotionStep) return;
+            if (-eyeLocal.z < MotionStep) return;
 
             // Capture ahead along the direction of travel, unless that point comes too close
             // to the exit plane.
@@ -633,10 +633,10 @@ namespace PortalPreview
             Vector3 sampleLocal = Quaternion.Inverse(exitRotation) * (sampleEye - exit);
             // The predicted point must stay at least 0.25, or half the current distance, behind
             // the exit plane. Otherwise the capture falls back to the present eye.
-            if (-sampleLocal.z < Mathf.Max(0.25f, -now.z * 0.5f))
+            if (-sampleLocal.z < Mathf.Max(0.25f, -eyeLocal.z * 0.5f))
             {
                 sampleEye = eye;
-                sampleLocal = now;
+                sampleLocal = eyeLocal;
             }
 
             // Fill an empty slot first; otherwise replace the capture farthest from the eye.

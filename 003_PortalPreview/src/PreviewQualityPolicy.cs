@@ -49,9 +49,9 @@ namespace PortalPreview
                 var b = (x: corners[3 * other], y: corners[3 * other + 1], z: corners[3 * other + 2]);
                 // Corners at or past near count as in front; a sign flip between neighbours adds
                 // the crossing point on the near plane (Sutherland-Hodgman).
-                bool aBehind = a.z >= near, bBehind = b.z >= near;
-                if (aBehind) front.Add(a);
-                if (aBehind != bBehind)
+                bool aInFront = a.z >= near, bInFront = b.z >= near;
+                if (aInFront) front.Add(a);
+                if (aInFront != bInFront)
                 {
                     float amount = (near - a.z) / (b.z - a.z);
                     front.Add((a.x + (b.x - a.x) * amount, a.y + (b.y - a.y) * amount, near));
@@ -99,22 +99,22 @@ namespace PortalPreview
                                         ref List<(float x, float y)> spare,
                                         float edge, bool vertical, bool low)
         {
-            var previous = spare; previous.Clear();
+            var clipped = spare; clipped.Clear();
             for (int index = 0; index < polygon.Count; index++)
             {
                 var a = polygon[index]; var b = polygon[(index + 1) % polygon.Count];
                 float aValue = vertical ? a.y : a.x, bValue = vertical ? b.y : b.x;
                 bool aInside = low ? aValue >= edge : aValue <= edge;
                 bool bInside = low ? bValue >= edge : bValue <= edge;
-                if (aInside) previous.Add(a);
+                if (aInside) clipped.Add(a);
                 if (aInside != bInside)
                 {
                     float amount = (edge - aValue) / (bValue - aValue);
-                    previous.Add((a.x + (b.x - a.x) * amount, a.y + (b.y - a.y) * amount));
+                    clipped.Add((a.x + (b.x - a.x) * amount, a.y + (b.y - a.y) * amount));
                 }
             }
             // Swaps the buffers so the output becomes the next input without allocating.
-            spare = polygon; polygon = previous;
+            spare = polygon; polygon = clipped;
         }
 
         /// <summary>The main portal's index, from each portal's screen height and the one held

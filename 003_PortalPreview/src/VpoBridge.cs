@@ -31,7 +31,7 @@ internal static class VpoBridge
     /// until then.
     /// </summary>
     private static bool _probed;
-    private static Type _instance;
+    private static Type _instanceType;
     private static IDictionary _replacements;
 
     // Maps VPO's replacement materials back to the game's originals.
@@ -69,9 +69,9 @@ internal static class VpoBridge
             return false;
         }
 
-        // The cast cannot fail, because Probe clears _instance unless that type derives from
+        // The cast cannot fail, because Probe clears _instanceType unless that type derives from
         // Behaviour.
-        return renderer.TryGetComponent(type: _instance, out Component instance) && ((Behaviour)instance).isActiveAndEnabled;
+        return renderer.TryGetComponent(type: _instanceType, out Component instance) && ((Behaviour)instance).isActiveAndEnabled;
     }
 
     /// <summary>
@@ -136,7 +136,7 @@ internal static class VpoBridge
     {
         if (_probed)
         {
-            return _instance != null;
+            return _instanceType != null;
         }
 
         // Without VPO the probe is final, so later calls return false at once.
@@ -158,7 +158,7 @@ internal static class VpoBridge
         foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
         {
             // The ??= keeps the first match while the loop still walks every assembly.
-            _instance ??= assembly.GetType("IndirectRendering.IndirectInstance");
+            _instanceType ??= assembly.GetType("IndirectRendering.IndirectInstance");
             _replacements ??= assembly.GetType("ValheimPerformanceOptimizations.Patches.IndirectRendering.PieceMaterialReplacer")
                 ?.GetField("ReplacementByMaterial", BindingFlags.NonPublic | BindingFlags.Static)
                 ?.GetValue(null) as IDictionary;
@@ -166,12 +166,12 @@ internal static class VpoBridge
 
         // A type that is not a Behaviour could not be tested with isActiveAndEnabled, so it is
         // dropped.
-        if (_instance != null && !typeof(Behaviour).IsAssignableFrom(_instance))
+        if (_instanceType != null && !typeof(Behaviour).IsAssignableFrom(_instanceType))
         {
-            _instance = null;
+            _instanceType = null;
         }
 
-        if (_instance == null)
+        if (_instanceType == null)
         {
             PortalPreviewPlugin.Log?.LogInfo(
                 "VPO is installed without an indirect renderer this preview knows (VPO 1, or a later one that " +
@@ -188,6 +188,6 @@ internal static class VpoBridge
             PortalPreviewPlugin.Diag("VPO's indirect renderer found: what it draws is captured with the game's materials.");
         }
 
-        return _instance != null;
+        return _instanceType != null;
     }
 }

@@ -67,7 +67,7 @@ public sealed class ValheimMultipliersPlugin : BaseUnityPlugin
 
     void BindConfiguration()
     {
-        stackMultiplier = Config.Bind("Multiplier", "ItemMaxStackMultiplier", 2.0, new ConfigDescription("Maximum stack multiplier. Unstackable items stay unstackable; stack limits are capped at 65535.", new AcceptableValueRange<double>(0.01, 1000.0), new ConfigurationManagerAttributes { IsAdminOnly = true }));
+        stackMultiplier = Config.Bind("Multiplier", "ItemMaxStackMultiplier", 2.0, new ConfigDescription("Maximum stack multiplier. Unstackable items stay unstackable; stack limits are capped at 65535.", new AcceptableValueRange<double>(0.01, MultiplierMath.MaximumMultiplier), new ConfigurationManagerAttributes { IsAdminOnly = true }));
         itemWeightMultiplier = Config.Bind("Multiplier", "ItemWeightMultiplier", 1f, new ConfigDescription("Item weight multiplier. Zero makes items weightless.", new AcceptableValueRange<float>(0f, 1000f), new ConfigurationManagerAttributes { IsAdminOnly = true }));
         playerWeightMultiplier = Config.Bind("Multiplier", "PlayerWeightMultiplier", 1f, new ConfigDescription("Base player carry capacity multiplier. Equipment and status-effect bonuses are then applied by Valheim.", new AcceptableValueRange<float>(0.01f, 1000f), new ConfigurationManagerAttributes { IsAdminOnly = true }));
     }

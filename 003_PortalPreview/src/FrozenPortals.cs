@@ -1083,7 +1083,7 @@ namespace PortalPreview
             get
             {
                 return CaptureBudgetPolicy.MinFramesBetween(HardwareProfile.MeasuredValid,
-                    HardwareProfile.MeasuredCostMs, HardwareProfile.MeasuredBaseMs, 0.25f);
+                    HardwareProfile.MeasuredCostMs, HardwareProfile.MeasuredBaseMs, CaptureBudgetPolicy.Share);
             }
         }
         /// <summary>
@@ -1387,7 +1387,7 @@ namespace PortalPreview
                 // The capture interval defers a lower-priority capture, but never
                 // a high-priority one.
                 if (refreshAt >= 0 && Time.frameCount - _lastEyeCaptureFrame < CaptureInterval &&
-                    RefreshRequests[refreshAt].Priority < 4f)
+                    RefreshRequests[refreshAt].Priority < PortalView.MissingImagePriority)
                 {
                     refreshAt = -1;
                 }

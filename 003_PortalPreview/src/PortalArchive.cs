@@ -319,8 +319,8 @@ namespace PortalPreview
             EndBatch();
             _batch = true;
             _writes = new BoundedArchiveWriter(
-                MaxGpuStagingBytes, 8,
-                Math.Max(1, Math.Min(4, Environment.ProcessorCount - 1)));
+                MaxGpuStagingBytes, BoundedArchiveWriter.DefaultJobLimit,
+                Math.Max(1, Math.Min(BoundedArchiveWriter.DefaultWorkers, Environment.ProcessorCount - 1)));
             PeakGpuStagingBytes = 0;
         }
 

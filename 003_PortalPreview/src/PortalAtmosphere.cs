@@ -269,7 +269,7 @@ namespace PortalPreview
             float lifetime = Largest(main.startLifetime);
             if (lifetime > cap) main.startLifetime = Scaled(main.startLifetime, cap / lifetime);
             const float columnHeight = 5.72f;
-            float rate = distortion ? 2f
+            float rate = distortion ? DistortionRate
                        : puff || sourceRate <= 0f ? PuffRate
                        : sourceRate * columnHeight / Mathf.Max(1f, area);
             // Ordinary weather keeps a floor of 20 per second for tiny particles (under 0.2) and 5

@@ -313,12 +313,12 @@ namespace PortalPreview
                         {
                             // A face with no view is painted as far. Distances of 60000 or more
                             // count as nothing hit and are drawn blue.
-                            float d = faces[face] != null ? faces[face][y * n + x] : 60000f;
+                            float d = faces[face] != null ? faces[face][y * n + x] : PortalApertureVisibility.SkyDistance;
                             // Brightness falls 40 per doubling of distance plus one and is clamped
                             // to 20..255. For example, d = 0 gives 255 and d = 7 gives 255 - 40 *
                             // 3 = 135.
                             byte brightness = (byte)Mathf.Clamp(255f - 40f * Mathf.Log(1f + d, 2f), 20f, 255f);
-                            pixels[y * n * 6 + face * n + x] = d >= 60000f
+                            pixels[y * n * 6 + face * n + x] = d >= PortalApertureVisibility.SkyDistance
                                 ? new Color32(40, 60, 160, 255)
                                 : new Color32(brightness, brightness, brightness, 255);
                         }

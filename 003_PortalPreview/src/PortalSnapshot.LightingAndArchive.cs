@@ -522,7 +522,7 @@ namespace PortalPreview
                     // Versions 7 to 24 are accepted. After the version come the game revision, the
                     // id, one skipped string, the position and the rotation.
                     version = reader.ReadInt32();
-                    if (version < 7 || version > 24
+                    if (version < 7 || version > ArchiveVersion
                         || reader.ReadString() != GameRevision || reader.ReadString() != id)
                     {
                         return false;
@@ -568,7 +568,7 @@ namespace PortalPreview
 
                     int version = reader.ReadInt32();
                     // Only format version 24 is accepted.
-                    if (version < 24 || version > 24)
+                    if (version < ArchiveVersion || version > ArchiveVersion)
                     {
                         return false;
                     }

@@ -42,7 +42,7 @@ namespace PortalPreview
                 string recorded = reader.ReadString();
                 // Only versions 7 through 24 are accepted. The file must come from the same game
                 // revision and record the requested id, so a copied or renamed file is rejected.
-                if (magic != "FrozenPortal" || version < 7 || version > 24 ||
+                if (magic != "FrozenPortal" || version < 7 || version > ArchiveVersion ||
                     revision != GameRevision || recorded != id)
                     throw new SnapshotIdentityException();
                 string targetPath = reader.ReadString();
@@ -88,7 +88,7 @@ namespace PortalPreview
                     p.SkyBackdropCount = PortalArchive.Count(reader, 100000);
                     p.WaterBackdropCount = PortalArchive.Count(reader, 100000);
                 }
-                p.IsLegacyArchive = version < 24;
+                p.IsLegacyArchive = version < ArchiveVersion;
                 for (int i = 0; i < p._frozenVectors.Length; i++)
                     p._frozenVectors[i] = PortalArchive.Vector(reader);
                 p._windAlpha = reader.ReadSingle();
@@ -303,9 +303,9 @@ namespace PortalPreview
                     p.CapturedPrecipitation = (PortalPrecipitation)precipitationType;
                     if (p.HasWeatherData)
                     {
-                        // One finite roof height per visibility face. NaN or infinity rejects the
+                        // One finite roof height per roof cell. NaN or infinity rejects the
                         // file.
-                        p._weatherRoof = new float[VisibilityFaceSize];
+                        p._weatherRoof = new float[WeatherRoofSize * WeatherRoofSize];
                         for (int i = 0; i < p._weatherRoof.Length; i++)
                         {
                             float height = reader.ReadSingle();

@@ -701,7 +701,7 @@ internal sealed partial class PortalSnapshot : IDisposable
     /// material in a queue of 2500 or below that is not a water mask.
     internal static bool Blocks(Material material) =>
         material != null && material.shader != null
-        && material.renderQueue <= 2500
+        && material.renderQueue <= (int)RenderQueue.GeometryLast
         && !IsWaterMask(material.shader)
         && (material.shader.name == "Custom/Piece" || material.shader.name == "Custom/StaticRock"
             || material.shader.name == "Custom/Heightmap" || material.shader.name == "Standard");

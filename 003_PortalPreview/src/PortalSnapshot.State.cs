@@ -23,9 +23,8 @@ namespace PortalPreview
         /// </summary>
         private const int ArchiveVersion = 24;
         /// <summary>
-        /// Face size of the distance renders that decide hidden geometry. A saved roof grid holds
-        /// this many heights (WeatherRoofSize squared), and a saved renderer at most this many
-        /// materials.
+        /// Face size of the distance renders that decide hidden geometry, and the most materials
+        /// a saved renderer may have.
         /// </summary>
         private const int VisibilityFaceSize = 256;
         /// <summary>

@@ -77,8 +77,8 @@ namespace PortalPreview
             // vertices. Otherwise the config values are clamped into those ranges, so a configured
             // 500 renderers becomes 1000.
             _budget = new PortalGeometryBudget(
-                fromArchive ? 100000 : Mathf.Clamp(PortalPreviewPlugin.Cfg.FrozenPortalMaxRenderers.Value, 1000, 100000),
-                fromArchive ? 32000000 : Mathf.Clamp(PortalPreviewPlugin.Cfg.FrozenPortalMaxUniqueVertices.Value, 100000, 32000000));
+                fromArchive ? PortalGeometryBudget.ArchiveRendererLimit : Mathf.Clamp(PortalPreviewPlugin.Cfg.FrozenPortalMaxRenderers.Value, 1000, PortalGeometryBudget.ArchiveRendererLimit),
+                fromArchive ? PortalGeometryBudget.ArchiveVertexLimit : Mathf.Clamp(PortalPreviewPlugin.Cfg.FrozenPortalMaxUniqueVertices.Value, 100000, PortalGeometryBudget.ArchiveVertexLimit));
             Position = position;
             Rotation = rotation;
             Radius = radius;
@@ -387,7 +387,7 @@ namespace PortalPreview
                 // overrides, be no backdrop or precipitation, use no water-mask shader, and sit in
                 // render queue 2500 or below. Anything else needs its own properties, bounds or
                 // flags.
-                if (!backdrop && !IsPrecipitationMesh(mesh) && properties.isEmpty && material.renderQueue <= 2500 && !IsWaterMask(material.shader))
+                if (!backdrop && !IsPrecipitationMesh(mesh) && properties.isEmpty && material.renderQueue <= (int)RenderQueue.GeometryLast && !IsWaterMask(material.shader))
                 {
                     var key = new DrawBatchKey
                     {

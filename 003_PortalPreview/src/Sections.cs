@@ -77,7 +77,7 @@ internal class PreviewConfig
     /// The limit is 256 MB with the option on and about 2 GB with it off, as the description
     /// states.
     /// </summary>
-    private void ApplyBlobLimit() => PortalArchiveStorage.MaxBlobBytes = LimitBlobSize.Value ? 268435456 : 2147418055;
+    private void ApplyBlobLimit() => PortalArchiveStorage.MaxBlobBytes = LimitBlobSize.Value ? PortalArchiveStorage.DefaultMaxBlobBytes : PortalArchiveStorage.UnlimitedBlobBytes;
 
     private void Section(string section)
     {

@@ -49,8 +49,7 @@ namespace KinderDeath
                 var loss = oldLevel * factor;
                 // Example: level 30.4, record 30, factor 0.25 gives 22.8, so the floor of 25
                 // applies.
-                var newLevel = Math.Max(keyValue.Value.m_level - loss, oldLevelInt - 5f);
-                keyValue.Value.m_level = newLevel;
+                keyValue.Value.m_level = Math.Max(keyValue.Value.m_level - loss, oldLevelInt - 5f);
                 keyValue.Value.m_accumulator = 0f;
             }
             __instance.m_player.Message(MessageHud.MessageType.TopLeft, "$msg_skills_lowered");

@@ -226,8 +226,7 @@ namespace PortalPreview
                 return;
             }
             float area = EmitterArea(sourceShape);
-            string sourceName = source.name.ToLowerInvariant();
-            bool distortion = sourceName.Contains("distortion");
+            bool distortion = source.name.ToLowerInvariant().Contains("distortion");
             main.simulationSpace = ParticleSystemSimulationSpace.World; // particles stay where they spawned
             main.loop = true; main.prewarm = false; main.playOnAwake = true;
             main.maxParticles = Mathf.Min(main.maxParticles, MaxParticles);

@@ -141,7 +141,7 @@ namespace PortalPreview
             // about 0.38 and a puff leaves roughly every third frame. An outline twice as long
             // doubles this, and progress at or below 0 adds nothing.
             _pending += rate * shape.Perimeter / PortalShape.Wood.Perimeter * Mathf.Clamp01(progress)
-                      * ((float?)DeltaOverride ?? Time.deltaTime);
+                      * (DeltaOverride ?? Time.deltaTime);
             // Only whole puffs are emitted, and the remainder stays in _pending, so it is always
             // below 1 after this step.
             int count = Mathf.FloorToInt(_pending);

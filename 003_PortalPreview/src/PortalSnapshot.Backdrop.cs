@@ -199,8 +199,7 @@ namespace PortalPreview
                         throw new System.InvalidOperationException("The panorama's readback failed.");
                     // The readback data is copied into a managed array because the worker task and
                     // SetPixels32 both use it after this step.
-                    NativeArray<Color32> halfPixels = request.GetData<Color32>();
-                    pixels = halfPixels.ToArray();
+                    pixels = request.GetData<Color32>().ToArray();
                     codes = null;
                     if (useDistance)
                     {

@@ -92,8 +92,7 @@ namespace PortalPreview
                         foreach (var effect in portal.m_connected.m_effectPrefabs)
                             if (effect?.m_prefab != null)
                                 snapshot._transientEffectNames.Add(effect.m_prefab.name + "(Clone)");
-                    var portalAreaOffset = portal.transform.position - position;
-                    if (portalAreaOffset.sqrMagnitude > 9f) continue;
+                    if ((portal.transform.position - position).sqrMagnitude > 9f) continue;
                     snapshot._excludedPortals.Add(portal);
                     foreach (var renderer in portal.GetComponentsInChildren<Renderer>(true))
                         if (renderer != null) snapshot._backdropExcludedSources.Add(renderer);

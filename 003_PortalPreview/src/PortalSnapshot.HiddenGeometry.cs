@@ -775,8 +775,7 @@ namespace PortalPreview
                         Quaternion beamTilt = Quaternion.Euler(-90f + angle, 0f, 0f)
                                               * Quaternion.Euler(0f, -90f, 0f);
                         Quaternion beamSpin = Quaternion.Euler(-90f + step * column, 0f, 0f);
-                        Vector3 ray = beamTilt * beamSpin * Vector3.forward;
-                        directions.Add(ray);
+                        directions.Add(beamTilt * beamSpin * Vector3.forward);
                         // Each column also adds the opposite direction. Any that point upward are
                         // dropped below.
                         directions.Add(beamTilt * beamSpin * Quaternion.Euler(180f, 0f, 0f) * Vector3.forward);

@@ -763,8 +763,7 @@ namespace PortalPreview
                 }
                 case ShaderPropertyType.Vector:
                 {
-                    var vector = block.GetVector(p.Key);
-                    PortalArchive.Vector(w, vector);
+                    PortalArchive.Vector(w, block.GetVector(p.Key));
                     break;
                 }
                 case ShaderPropertyType.Int:

@@ -179,8 +179,7 @@ namespace PortalPreview
                         var ro = p.CreateStoredTransform(name, rp, rot, rs);
                         if (backdrop)
                             p._backdropFaces.Add(ro.transform);
-                        var filter = ro.AddComponent<MeshFilter>();
-                        filter.sharedMesh = mesh;
+                        ro.AddComponent<MeshFilter>().sharedMesh = mesh;
                         var rendererComponent = ro.AddComponent<MeshRenderer>();
                         rendererComponent.sharedMaterials = materialBatch;
                         if (IsPrecipitationMesh(mesh))
@@ -262,7 +261,7 @@ namespace PortalPreview
                     // last one becomes the sun.
                     bool isDirectional = reader.ReadBoolean();
                     light.type = (LightType)reader.ReadInt32();
-                    light.color = (Color)PortalArchive.Vector(reader);
+                    light.color = PortalArchive.Vector(reader);
                     light.intensity = reader.ReadSingle(); light.range = reader.ReadSingle(); light.spotAngle = reader.ReadSingle(); light.innerSpotAngle = reader.ReadSingle();
                     light.shadows = (LightShadows)reader.ReadInt32(); light.shadowStrength = reader.ReadSingle(); light.shadowBias = reader.ReadSingle(); light.shadowNormalBias = reader.ReadSingle(); light.shadowNearPlane = reader.ReadSingle();
                     light.renderMode = (LightRenderMode)reader.ReadInt32();
@@ -321,7 +320,7 @@ namespace PortalPreview
                     }
                     if (version >= 18 && reader.ReadBoolean())
                     {
-                        p._skyAlphaPosition = (Vector3)PortalArchive.Vector(reader);
+                        p._skyAlphaPosition = PortalArchive.Vector(reader);
                         Texture alpha = null;
                         while (!archive.TryRead(reader, textureReader, out alpha))
                         {
@@ -371,8 +370,7 @@ namespace PortalPreview
                             var ro = p.CreateStoredTransform(stored.Name, stored.Position, stored.Rotation, stored.Scale);
                             ro.transform.SetParent(p.LitRoot.transform, true);
                             if (stored.Backdrop) p._backdropFaces.Add(ro.transform);
-                            var filter = ro.AddComponent<MeshFilter>();
-                            filter.sharedMesh = stored.Mesh;
+                            ro.AddComponent<MeshFilter>().sharedMesh = stored.Mesh;
                             var renderer = ro.AddComponent<MeshRenderer>();
                             renderer.sharedMaterials = stored.Materials;
                             renderer.shadowCastingMode = stored.Shadows;

@@ -610,8 +610,7 @@ internal sealed partial class PortalSnapshot : IDisposable
                 wrapMode = source.m_texture.wrapMode,
                 filterMode = source.m_texture.filterMode,
             };
-            var pixels = request.GetData<float>();
-            skyAlpha.SetPixelData(pixels, 0);
+            skyAlpha.SetPixelData(request.GetData<float>(), 0);
             skyAlpha.Apply(false, false);
 
             // The texture is added to _owned before it is published in _skyAlpha.

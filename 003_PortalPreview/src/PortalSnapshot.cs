@@ -346,8 +346,7 @@ namespace PortalPreview
                 // SqrDistance is the squared distance from the light to the nearest point of the
                 // box, and zero when the light is inside it. At distance 3 with range 5, 9 <= 25
                 // counts as lit. An empty array gives false.
-                var distance = bounds.SqrDistance(light.transform.position);
-                if (distance <= light.range * light.range)
+                if (bounds.SqrDistance(light.transform.position) <= light.range * light.range)
                     return true;
             }
             return false;

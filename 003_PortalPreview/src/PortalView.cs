@@ -954,7 +954,7 @@ namespace PortalPreview
                 ? capture.SceneFogShape : Vector4.zero);
             // The second component is the angle one screen pixel covers, widened by FieldOfView.
             // Values below one pixel of height are guarded.
-            _reconstructProperties.SetVector(ParamsId, new Vector4((float)capture.FaceSize,
+            _reconstructProperties.SetVector(ParamsId, new Vector4(capture.FaceSize,
                 viewer.fieldOfView * Mathf.Deg2Rad / Mathf.Max(1, viewer.pixelHeight) * FieldOfView,
                 capture.MarchLimit, capture.MipCount - 1));
             _reconstructProperties.SetTexture(ColorId, capture.Color);

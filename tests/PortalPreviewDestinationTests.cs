@@ -4,7 +4,7 @@ using PortalPreview;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Issue 5: a linked portal's destination captured, saved, loaded, shown, and kept up to date.</summary>
+/// <summary>A linked portal's destination captured, saved, loaded, shown, and kept up to date.</summary>
 public class PortalPreviewDestinationTests
 {
     static string Status() => string.Join("\n", PortalPreviewStart.Console("frozenportal status"));
@@ -149,7 +149,7 @@ public class PortalPreviewDestinationTests
     }
 }
 
-/// <summary>Issue 5: when a portal's saved scene is replaced, and what is cleaned up.</summary>
+/// <summary>When a portal's saved scene is replaced, and what is cleaned up.</summary>
 public class PortalPreviewUpdateTests
 {
     static PortalWorld Visited(SnapshotUpdates updates)
@@ -248,7 +248,7 @@ public class PortalPreviewUpdateTests
     }
 }
 
-/// <summary>Issue 5: saved scenes of portals that are gone are removed; the hardware profile in use.</summary>
+/// <summary>Saved scenes of portals that are gone are removed; the hardware profile in use.</summary>
 public class PortalPreviewCleanupAndProfileTests
 {
     /// <summary>A saved scene's header, as PortalSnapshot writes it, for a portal standing at the place given, 8 days old.</summary>

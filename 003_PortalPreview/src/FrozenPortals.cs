@@ -192,7 +192,7 @@ namespace PortalPreview
         /// </summary>
         private static readonly Dictionary<string, string> ArchiveDirectories = new Dictionary<string, string>();
 
-        /// <summary>Eye captures measured this session (<see cref="CaptureCostSamples.ReferenceCost"/>).</summary>
+        /// <summary>Eye captures measured this session (<see cref="CaptureBudgetPolicy.CostAtReference"/>).</summary>
         private static readonly CaptureCostSamples CaptureCost = new CaptureCostSamples();
         private static int _lastEyeCaptureFrame = -1000;
 
@@ -215,7 +215,7 @@ namespace PortalPreview
         private static readonly List<PortalRefreshScheduler.Request> RefreshRequests =
             new List<PortalRefreshScheduler.Request>();
         private static readonly List<float> ScreenHeights = new List<float>();
-        /// <summary>The one view whose screen area earlier frames settled on (see <see cref="PortalLevelOfDetail"/>).</summary>
+        /// <summary>The one view whose screen area earlier frames settled on (see <see cref="PreviewQualityPolicy.MainView"/>).</summary>
         private static ZDOID _mainView = ZDOID.None;
         /// <summary>Backdrop atmosphere of each displayed portal.</summary>
         private static readonly Dictionary<ZDOID, AtmosphereState> Atmospheres =
@@ -1348,7 +1348,7 @@ namespace PortalPreview
             try
             {
                 // The view the previous frame gave the most area decides the main
-                // view of this frame (<see cref="PortalLevelOfDetail"/>).
+                // view of this frame (<see cref="PreviewQualityPolicy.MainView"/>).
                 RefreshRequests.Clear();
                 ScreenHeights.Clear();
                 int indexOfMain = -1;

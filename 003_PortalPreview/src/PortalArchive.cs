@@ -268,7 +268,7 @@ namespace PortalPreview
         {
             if (_written.TryGetValue(key, out string hash)) return hash;
             long started = Stopwatch.GetTimestamp();
-            double written = Timings.TotalMs;
+            double totalMsBefore = Timings.TotalMs;
             var payload = new PortalBlobStream();
             bool ownership = false;
             try
@@ -279,7 +279,7 @@ namespace PortalPreview
                 DrainGpuFills(true);
                 // Time spent inside nested Blob calls is already counted in Timings.TotalMs, so it
                 // is taken out here to avoid counting it twice in GatherMs.
-                Timings.GatherMs += Elapsed(ref started) - (Timings.TotalMs - written);
+                Timings.GatherMs += Elapsed(ref started) - (Timings.TotalMs - totalMsBefore);
                 if (payload.Length > PortalArchiveStorage.MaxBlobBytes)
                     throw new InvalidDataException("Portal blob exceeds " + PortalArchiveStorage.MaxBlobDescription + ".");
                 payload.Position = 0;
@@ -1376,18 +1376,17 @@ namespace PortalPreview
                 { name = name };
                 restored.filterMode = filter; restored.wrapMode = wrap;
                 restored.anisoLevel = anisoLevel; restored.hideFlags = HideFlags.HideAndDontSave;
-                var clone = restored;
-                _owned.Add(clone);
+                _owned.Add(restored);
                 // Restored textures are registered as snapshots before loading, so even if loading
                 // fails the asset index never picks them up as game textures.
-                SnapshotTextures[clone.GetInstanceID()] = new WeakReference<Texture>(clone);
+                SnapshotTextures[restored.GetInstanceID()] = new WeakReference<Texture>(restored);
                 // LoadRawTextureData needs exactly the byte size Unity computes for this size,
                 // format and mip count.
-                if (clone.GetRawTextureData().Length != native.Length)
+                if (restored.GetRawTextureData().Length != native.Length)
                     throw new InvalidDataException("Invalid native texture byte count.");
                 // Apply with makeNoLongerReadable frees the CPU copy after upload.
-                clone.LoadRawTextureData(native); clone.Apply(false, true);
-                return clone;
+                restored.LoadRawTextureData(native); restored.Apply(false, true);
+                return restored;
             }
             if (format == TextureFormat.DXT5 && !cube)
             {
@@ -1397,11 +1396,10 @@ namespace PortalPreview
                 { name = name };
                 restored.filterMode = filter; restored.wrapMode = wrap;
                 restored.anisoLevel = anisoLevel; restored.hideFlags = HideFlags.HideAndDontSave;
-                var clone = restored;
-                _owned.Add(clone);
-                SnapshotTextures[clone.GetInstanceID()] = new WeakReference<Texture>(clone);
-                clone.LoadRawTextureData(native); clone.Apply(false, true);
-                return clone;
+                _owned.Add(restored);
+                SnapshotTextures[restored.GetInstanceID()] = new WeakReference<Texture>(restored);
+                restored.LoadRawTextureData(native); restored.Apply(false, true);
+                return restored;
             }
             switch (format)
             {
@@ -1588,12 +1586,12 @@ namespace PortalPreview
                                 using (var buffer = restored.GetVertexBuffer(s))
                                 { restoredBuffers[s] = new byte[buffer.count * buffer.stride]; buffer.GetData(restoredBuffers[s]); }
                             }
-                            bool movedStream = false;
+                            bool movedOffset = false;
                             foreach (var attribute in original.GetVertexAttributes())
                             {
                                 int sourceOffset = original.GetVertexAttributeOffset(attribute.attribute);
                                 int restoredOffset = restored.GetVertexAttributeOffset(attribute.attribute);
-                                movedStream |= sourceOffset != restoredOffset;
+                                movedOffset |= sourceOffset != restoredOffset;
                                 int stream = attribute.stream; int bytes = AttributeBytes(attribute);
                                 for (int vertex = 0; vertex < original.vertexCount; vertex++)
                                     for (int b = 0; b < bytes; b++)
@@ -1602,7 +1600,7 @@ namespace PortalPreview
                                             throw new InvalidDataException("Mesh fidelity failed: " + original.name + " " + attribute.attribute + " vertex " + vertex);
                             }
                             checkedMeshes++;
-                            if (movedStream) repacked++;
+                            if (movedOffset) repacked++;
                         }
                     }
                 }

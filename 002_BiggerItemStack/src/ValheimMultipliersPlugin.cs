@@ -141,7 +141,7 @@ public sealed class ValheimMultipliersPlugin : BaseUnityPlugin
         if (!player) return;
         // Carry weight is captured once per player, so repeated applies scale from the original
         // rather than from the last result.
-        PlayerDefaults defaults = playerDefaults.GetValue(player!, static value => new PlayerDefaults(value.m_maxCarryWeight));
+        PlayerDefaults defaults = playerDefaults.GetValue(player!, static owner => new PlayerDefaults(owner.m_maxCarryWeight));
         player!.m_maxCarryWeight = MultiplierMath.CarryWeight(defaults.CarryWeight, playerWeightMultiplier.Value);
     }
 

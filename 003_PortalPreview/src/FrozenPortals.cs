@@ -1262,10 +1262,10 @@ namespace PortalPreview
             ViewBudget.Clear();
             renderable.Clear();
             // During ArrivalOnly only the instant-arrival view is considered.
-            bool instantSet = ArrivalOnly;
+            bool arrivalOnly = ArrivalOnly;
             foreach (Endpoint portal in Candidates(viewer, true))
             {
-                if (instantSet && portal.Id != _instantArrival) { continue; }
+                if (arrivalOnly && portal.Id != _instantArrival) { continue; }
                 Endpoint destination;
                 if (!Endpoints.TryGetValue(portal.Target, out destination) ||
                     !EntryLinkIsCurrent(portal, destination) || !SnapshotMatchesEndpoint(destination))
@@ -1351,7 +1351,7 @@ namespace PortalPreview
                 // view of this frame (<see cref="PreviewQualityPolicy.MainView"/>).
                 RefreshRequests.Clear();
                 ScreenHeights.Clear();
-                int indexOfMain = -1;
+                int previousMainIndex = -1;
                 for (int i = 0; i < renderable.Count; i++)
                 {
                     ViewCandidate item = renderable[i];
@@ -1360,12 +1360,12 @@ namespace PortalPreview
                         (!oneSided || !item.View.SeenFromBehind(viewer, portal));
                     if (item.Endpoint.Id == _mainView)
                     {
-                        indexOfMain = ScreenHeights.Count;
+                        previousMainIndex = ScreenHeights.Count;
                     }
                     // Clamped above zero: the policy reads 0 as not visible.
                     ScreenHeights.Add(visible ? Mathf.Max(PortalView.ScreenScore(viewer, portal), 1e-6f) : 0f);
                 }
-                int mainIndex = PreviewQualityPolicy.MainView(ScreenHeights, indexOfMain);
+                int mainIndex = PreviewQualityPolicy.MainView(ScreenHeights, previousMainIndex);
                 _mainView = mainIndex >= 0 ? renderable[mainIndex].Endpoint.Id : ZDOID.None;
                 for (int i = 0; i < renderable.Count; i++)
                 {
@@ -1421,7 +1421,7 @@ namespace PortalPreview
                     }
                     PortalVortex.Fade(portal.Portal.transform, view.Progress);
                     // The arrival's picture has faded in: ordinary rules again.
-                    if (portal.Id == _instantArrival && view.Progress >= 1f && !instantSet)
+                    if (portal.Id == _instantArrival && view.Progress >= 1f && !arrivalOnly)
                     {
                         _instantArrival = ZDOID.None;
                     }

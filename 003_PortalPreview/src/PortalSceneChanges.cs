@@ -45,9 +45,9 @@ namespace PortalPreview
                 Vector3 euler = zdo.GetRotation().eulerAngles;
                 // Base-360 packing of the three whole-degree angles gives each orientation one
                 // value.
-                long yaw = (Degrees(euler.x) * 360L + Degrees(euler.y)) * 360L
+                long orientation = (Degrees(euler.x) * 360L + Degrees(euler.y)) * 360L
                     + Degrees(euler.z);
-                fingerprint.Add(prefab, Step(p.x, StandingStep), Step(p.y, StandingStep), Step(p.z, StandingStep), yaw,
+                fingerprint.Add(prefab, Step(p.x, StandingStep), Step(p.y, StandingStep), Step(p.z, StandingStep), orientation,
                     // Heightmap payloads stay outside ordinary ZDO revisions but change collision in place.
                     kind == Kind.Terrain ? zdo.DataRevision : 0);
             }

@@ -156,7 +156,7 @@ namespace PortalPreview
                         yield return true;
                     Quaternion rotation = Quaternion.LookRotation(forwards[face], ups[face]);
                     session.Elapsed();
-                    AsyncGPUReadbackRequest pendingReadback = default;
+                    AsyncGPUReadbackRequest distanceRequest = default;
                     AsyncGPUReadbackRequest request;
                     // The active texture is captured again for each face, because it may have
                     // changed while the capture was paused.
@@ -175,7 +175,7 @@ namespace PortalPreview
                         Graphics.Blit(target, resolve);
                         request = AsyncGPUReadback.Request(resolve, 0, resolve.graphicsFormat);
                         if (useDistance)
-                            pendingReadback = AsyncGPUReadback.Request(distance, 0, distance.graphicsFormat);
+                            distanceRequest = AsyncGPUReadback.Request(distance, 0, distance.graphicsFormat);
                     }
                     finally
                     {
@@ -187,15 +187,15 @@ namespace PortalPreview
                     // With a limited budget, the capture yields each frame until both readbacks
                     // finish. With an unlimited budget, it blocks on both and leaves the loop at
                     // once.
-                    while (!request.done || (useDistance && !pendingReadback.done))
+                    while (!request.done || (useDistance && !distanceRequest.done))
                     {
-                        if (budget.IsUnlimited) { request.WaitForCompletion(); if (useDistance) pendingReadback.WaitForCompletion(); break; }
+                        if (budget.IsUnlimited) { request.WaitForCompletion(); if (useDistance) distanceRequest.WaitForCompletion(); break; }
                         yield return true;
                     }
                     session.Elapsed();
                     // A failed readback throws. The outer finally still restores the scene and
                     // frees the targets.
-                    if (request.hasError || (useDistance && pendingReadback.hasError))
+                    if (request.hasError || (useDistance && distanceRequest.hasError))
                         throw new System.InvalidOperationException("The panorama's readback failed.");
                     // The readback data is copied into a managed array because the worker task and
                     // SetPixels32 both use it after this step.
@@ -203,11 +203,11 @@ namespace PortalPreview
                     codes = null;
                     if (useDistance)
                     {
-                        NativeArray<Color32> packedPixels = pendingReadback.GetData<Color32>();
+                        NativeArray<Color32> distancePixels = distanceRequest.GetData<Color32>();
                         // Only the red channel is kept, as one byte per pixel.
-                        codes = new byte[packedPixels.Length];
+                        codes = new byte[distancePixels.Length];
                         for (int index = 0; index < codes.Length; index++)
-                            codes[index] = packedPixels[index].r;
+                            codes[index] = distancePixels[index].r;
                     }
                     readTicks += session.Elapsed();
 

@@ -505,9 +505,9 @@ namespace PortalPreview
             }
             else
             {
-                var baked = source.GetComponent<MeshFilter>()?.sharedMesh;
-                if (!HasGeometry(baked)) return;
-                mesh = CopyMesh(baked);
+                var sourceMesh = source.GetComponent<MeshFilter>()?.sharedMesh;
+                if (!HasGeometry(sourceMesh)) return;
+                mesh = CopyMesh(sourceMesh);
             }
             string skip = null;
             // Only baked meshes are checked. Any NaN or infinite component makes the sum NaN or
@@ -532,7 +532,7 @@ namespace PortalPreview
                 Mathf.Max(source.bounds.size.y, source.bounds.size.z));
             // Flags meshes far larger than their live bounds. Example: renderer 2 m, mesh 7 m
             // gives 7 > 6.5, so it is flagged.
-            var stretchedTerrain = rendererSize > 0.01f && objectSize > rendererSize * 3f + 0.5f;
+            var anomalousScale = rendererSize > 0.01f && objectSize > rendererSize * 3f + 0.5f;
             var backdropWater = IsBackdropWaterRenderer(source);
             // The limit is max(2R, rendererSize + 1) for backdrop water, 6R for precipitation and
             // 2R otherwise, plus extraSize.
@@ -541,7 +541,7 @@ namespace PortalPreview
             // Renderers under a Heightmap are exempt from both the size limit and the stretch
             // test.
             if (source.GetComponentInParent<Heightmap>() == null && objectSize > limit + extraSize |
-                stretchedTerrain)
+                anomalousScale)
             {
                 _backdropExcludedSources.Add(source);
                 Skip("Excluding anomalous visual " + source.name + " " +

@@ -85,10 +85,10 @@ namespace PortalPreview
                 VisibilityShaders = ShaderCounts(items);
             }
 
-            int total = VisibilityFaceSize;
-            var visibility = new PortalApertureVisibility(total);
+            int faceSize = VisibilityFaceSize;
+            var visibility = new PortalApertureVisibility(faceSize);
             string timings;
-            using (var camera = new DistanceCamera(this, total))
+            using (var camera = new DistanceCamera(this, faceSize))
             {
                 long render = Stopwatch.GetTimestamp();
                 // Visibility is not known yet, so every blocker goes into the views, not only
@@ -115,7 +115,7 @@ namespace PortalPreview
                         float[][] faces = camera.Render(views, draws);
                         if (ProbeDump != null && p.Side == 0)
                         {
-                            DumpDistances(faces, total);
+                            DumpDistances(faces, faceSize);
                         }
 
                         // ProbeDump is swapped for the length of one dump so each probe side
@@ -129,7 +129,7 @@ namespace PortalPreview
                                         + FormattableString.Invariant($"-side{p.Side}-x{p.Origin.X:F2}.png");
                             try
                             {
-                                DumpDistances(faces, total);
+                                DumpDistances(faces, faceSize);
                             }
                             finally
                             {

@@ -702,13 +702,13 @@ namespace PortalPreview
         }
 
         internal static MaterialPropertyBlock CopyBlockWithout(MaterialPropertyBlock block,
-            Material[] materials, params string[] left)
+            Material[] materials, params string[] excluded)
         {
             var copy = new MaterialPropertyBlock();
             foreach (var p in KeptProperties(block, materials))
             {
-                // Names listed in left are not copied.
-                if (Array.IndexOf(left, p.Key) >= 0)
+                // Names listed in excluded are not copied.
+                if (Array.IndexOf(excluded, p.Key) >= 0)
                 {
                     continue;
                 }

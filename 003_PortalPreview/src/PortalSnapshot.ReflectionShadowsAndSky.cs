@@ -630,7 +630,7 @@ internal sealed partial class PortalSnapshot : IDisposable
     {
         // Must run before the scene is prepared for rendering.
         if (_preparedForRender) throw new InvalidOperationException("Render the sky map before preparing the scene.");
-        var suppressed = new List<(GameObject gameObject, int layer)>();
+        var relayered = new List<(GameObject gameObject, int layer)>();
         int pieceLayer = LayerMask.NameToLayer("piece");
         int staticRockLayer = LayerMask.NameToLayer("static_solid");
         bool rootWasActive = _root.activeSelf;
@@ -646,7 +646,7 @@ internal sealed partial class PortalSnapshot : IDisposable
                             : shader == "Custom/StaticRock" ? staticRockLayer
                             : -1;
                 if (layer < 0) continue;
-                suppressed.Add((renderer.gameObject, renderer.gameObject.layer));
+                relayered.Add((renderer.gameObject, renderer.gameObject.layer));
                 renderer.gameObject.layer = layer;
             }
             // The root is made active for the capture and set back to its prior state afterwards.
@@ -656,7 +656,7 @@ internal sealed partial class PortalSnapshot : IDisposable
         finally
         {
             _root.SetActive(rootWasActive);
-            foreach ((GameObject gameObject, int layer) in suppressed)
+            foreach ((GameObject gameObject, int layer) in relayered)
                 gameObject.layer = layer;
         }
     }

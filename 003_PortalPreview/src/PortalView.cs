@@ -575,7 +575,7 @@ namespace PortalPreview
             if (!EyePrediction && _eyes[1 - _newest].Valid)
                 _eyes[1 - _newest].Valid = false;
             var newest = _eyes[_newest];
-            bool nearby = _eyes[0].Valid || _eyes[1].Valid;
+            bool anyCapture = _eyes[0].Valid || _eyes[1].Valid;
             foreach (var sample in _eyes)
                 if (sample.Valid) nearest = Mathf.Min(nearest, (eye - sample.Origin).magnitude);
 
@@ -588,7 +588,7 @@ namespace PortalPreview
                 && Vector3.Dot(eye - newest.Origin, direction) >= 0f
                 && travel >= (newest.Ahead ? spacing * 0.5f : 0.1f);
             bool moving = direction != Vector3.zero;
-            bool settled = PreviewQualityPolicy.Settle(Quality, moving, nearby, nearest);
+            bool settled = PreviewQualityPolicy.Settle(Quality, moving, anyCapture, nearest);
             bool allowed = PreviewQualityPolicy.MayCapture(MainView || !MainViewOnly, moving);
             // When the policy says the captures may not be kept at this distance, both slots are
             // cleared. The next draw then falls back to the image capture alone.
@@ -597,7 +597,7 @@ namespace PortalPreview
             // A capture is needed when none is near, when the nearest is further than the spacing,
             // when the eye is moving ahead, or when the quality policy asks for a settled
             // refinement. All of these require permission.
-            return allowed && ((!nearby || nearest > spacing) || ahead || settled);
+            return allowed && ((!anyCapture || nearest > spacing) || ahead || settled);
         }
 
         private void UpdateEyeCapture(
